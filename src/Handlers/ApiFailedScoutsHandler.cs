@@ -1,0 +1,41 @@
+using System.Linq;
+using System.Net;
+using System.Text.Json;
+using System.Threading.Tasks;
+using MibeFen.Services;
+
+namespace MibeFen.Handlers
+{
+    public class ApiFailedScoutsHandler : IRouteHandler
+    {
+        private readonly DatabaseManager _db;
+
+        public ApiFailedScoutsHandler(DatabaseManager db)
+        {
+            _db = db;
+        }
+
+        public Task<(string content, int statusCode, string contentType)> HandleAsync(HttpListenerContext context, string requestBody)
+        {
+            if (context.Request.HttpMethod != "POST") 
+                return Task.FromResult(("Error: POST required", 405, "text/plain"));
+            
+            try
+            {
+                using var doc = JsonDocument.Parse(requestBody);
+                var root = doc.RootElement;
+                
+                string server = root.TryGetProperty("server", out var sProp) ? sProp.GetString() ?? "" : "";
+                if (string.IsNullOrWhiteSpace(server)) 
+                    return Task.FromResult(("Error: Missing server parameter", 400, "text/plain"));
+
+                var failedScouts = _db.GetFailedScoutFieldIds(server);
+                return Task.FromResult((string.Join(",", failedScouts.Distinct()), 200, "text/plain; charset=utf-8"));
+            }
+            catch (System.Exception ex) 
+            { 
+                return Task.FromResult(("Error: Invalid JSON payload. " + ex.Message, 400, "text/plain")); 
+            }
+        }
+    }
+}
