@@ -19,7 +19,7 @@ namespace MibeFen.Handlers
 
         public ApiDashboardHandler(DatabaseManager db) => _db = db;
 
-        public Task<(string responseText, int statusCode, string contentType)> HandleAsync(HttpListenerContext context, string requestBody)
+        public Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             string server = context.Request.QueryString["server"] ?? "";
             if (string.IsNullOrWhiteSpace(server))

@@ -15,7 +15,7 @@ namespace MibeFen.Handlers
             _db = db;
         }
 
-        public Task<(string content, int statusCode, string contentType)> HandleAsync(HttpListenerContext context, string requestBody)
+        public Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             if (context.Request.HttpMethod != "POST") 
                 return Task.FromResult(("Error: POST required", 405, "text/plain"));

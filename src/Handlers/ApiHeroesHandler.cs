@@ -24,7 +24,7 @@ namespace MibeFen.Handlers
 
         public ApiHeroesHandler(DatabaseManager db) => _db = db;
 
-        public Task<(string responseText, int statusCode, string contentType)> HandleAsync(HttpListenerContext context, string requestBody)
+        public Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             string path = context.Request.Url?.AbsolutePath.ToLower() ?? "";
             

@@ -19,7 +19,7 @@ namespace MibeFen.Handlers
             _appSettings = appSettings;
         }
 
-        public Task<(string responseText, int statusCode, string contentType)> HandleAsync(HttpListenerContext context, string requestBody)
+        public Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             if (context.Request.HttpMethod == "POST")
             {

@@ -20,7 +20,7 @@ namespace MibeFen.Handlers
 
         public ApiMapDataHandler(DatabaseManager db) => _db = db;
 
-        public Task<(string responseText, int statusCode, string contentType)> HandleAsync(HttpListenerContext context, string requestBody)
+        public Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             try
             {

@@ -22,7 +22,7 @@ namespace MibeFen.Handlers
             _notificationService = new NotificationService(_db);
         }
 
-        public async Task<(string responseText, int statusCode, string mimeType)> HandleAsync(HttpListenerContext context, string requestBody)
+        public async Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             await Task.CompletedTask;
 

@@ -18,7 +18,7 @@ namespace MibeFen.Handlers
             _logAction = logAction;
         }
 
-        public Task<(string responseText, int statusCode, string mimeType)> HandleAsync(HttpListenerContext context, string requestBody)
+        public Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             if (context.Request.HttpMethod != "POST")
                 return Task.FromResult(("{\"error\":\"Only POST requests are supported.\"}", 405, "application/json; charset=utf-8"));

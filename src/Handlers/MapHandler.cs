@@ -18,7 +18,7 @@ namespace MibeFen.Handlers
             _logAction = logAction;
         }
 
-        public Task<(string responseText, int statusCode, string mimeType)> HandleAsync(HttpListenerContext context, string requestBody)
+        public Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             if (context.Request.HttpMethod != "POST")
                 return Task.FromResult(("{\"error\":\"Only POST requests are supported.\"}", 405, "application/json; charset=utf-8"));
@@ -74,7 +74,7 @@ namespace MibeFen.Handlers
          private readonly DatabaseManager _db;
          public MapTargetsHandler(DatabaseManager db) { _db = db; }
 
-         public Task<(string responseText, int statusCode, string mimeType)> HandleAsync(HttpListenerContext context, string requestBody)
+         public Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
          {
              if (context.Request.HttpMethod != "POST")
                 return Task.FromResult(("Error: Only POST requests are supported.", 405, "text/plain; charset=utf-8"));

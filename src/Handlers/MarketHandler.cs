@@ -11,7 +11,7 @@ namespace MibeFen.Handlers
         private readonly DatabaseManager _db;
         public MarketHandler(DatabaseManager db) => _db = db;
 
-        public Task<(string content, int statusCode, string contentType)> HandleAsync(HttpListenerContext context, string requestBody)
+        public Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             if (context.Request.HttpMethod != "POST")
                 return Task.FromResult(("{\"error\":\"Only POST requests are supported.\"}", 405, "application/json; charset=utf-8"));

@@ -19,7 +19,7 @@ namespace MibeFen.Handlers
             _logAction = logAction;
         }
 
-        public Task<(string content, int statusCode, string contentType)> HandleAsync(HttpListenerContext context, string requestBody)
+        public Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             if (context.Request.HttpMethod != "POST" && context.Request.HttpMethod != "GET")
                 return Task.FromResult(("{\"error\":\"Only GET and POST requests are supported.\"}", 405, "application/json; charset=utf-8"));

@@ -24,7 +24,7 @@ namespace MibeFen.Handlers
             _logAction = logAction;
         }
 
-        public Task<(string content, int statusCode, string contentType)> HandleAsync(HttpListenerContext context, string requestBody)
+        public Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             string server = context.Request.QueryString["server"] ?? "";
             string email = context.Request.QueryString["email"] ?? "";

@@ -22,7 +22,7 @@ namespace MibeFen.Handlers
         /// Every response, including errors, is JSON with an explicit status code. Non-POST methods
         /// get 405.
         /// </summary>
-        public Task<(string Response, int StatusCode, string ContentType)> HandleAsync(HttpListenerContext context, string requestBody)
+        public Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             if (context.Request.HttpMethod != "POST")
             {
@@ -81,7 +81,7 @@ namespace MibeFen.Handlers
             _db = db;
         }
 
-        public Task<(string Response, int StatusCode, string ContentType)> HandleAsync(HttpListenerContext context, string requestBody)
+        public Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             if (context.Request.HttpMethod != "POST")
             {

@@ -26,7 +26,7 @@ namespace MibeFen.Handlers
             _appSettings = appSettings;
         }
 
-        public async Task<(string responseBody, int statusCode, string contentType)> HandleAsync(HttpListenerContext context, string requestBody)
+        public async Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             string path = context.Request.Url?.AbsolutePath.ToLower() ?? "";
 

@@ -19,7 +19,7 @@ namespace MibeFen.Handlers
             _logAction = logAction;
         }
 
-        public async Task<(string responseString, int statusCode, string contentType)> HandleAsync(HttpListenerContext context, string requestBody)
+        public async Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             if (context.Request.HttpMethod != "POST")
             {

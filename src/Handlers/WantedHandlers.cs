@@ -18,7 +18,7 @@ namespace MibeFen.Handlers
             _db = db; _logAction = logAction;
         }
 
-        public Task<(string responseText, int statusCode, string mimeType)> HandleAsync(HttpListenerContext context, string requestBody)
+        public Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             if (context.Request.HttpMethod != "POST") return Task.FromResult(("{\"error\":\"POST required\"}", 405, "application/json"));
             try {
@@ -70,7 +70,7 @@ namespace MibeFen.Handlers
             _db = db; _logAction = logAction;
         }
 
-        public Task<(string responseText, int statusCode, string mimeType)> HandleAsync(HttpListenerContext context, string requestBody)
+        public Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             if (context.Request.HttpMethod != "POST") return Task.FromResult(("{\"error\":\"POST required\"}", 405, "application/json"));
             try {
@@ -112,7 +112,7 @@ namespace MibeFen.Handlers
             _db = db;
         }
 
-        public Task<(string responseText, int statusCode, string mimeType)> HandleAsync(HttpListenerContext context, string requestBody)
+        public Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             if (context.Request.HttpMethod != "GET") return Task.FromResult(("{\"error\":\"GET required\"}", 405, "application/json"));
             try {

@@ -565,7 +565,7 @@ namespace MibeFen.Services {
         /// Returns the Base version (Game Data only) if no module is provided.
         /// </summary>
 
-        public string GetDynamicServerConnectionString(string serverName, string module = "") {
+        public string GetDynamicServerConnectionString(string serverName, string module = "", string password = "") {
             if (string.IsNullOrWhiteSpace(serverName)) throw new ArgumentNullException(nameof(serverName));
 
             // The name is lowered and trimmed, so " Alpha " and "alpha" both map to

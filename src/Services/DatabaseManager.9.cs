@@ -504,7 +504,7 @@ public partial class DatabaseManager : IDisposable
         return fieldIds;
     }
 
-    public (string Owner, string Alliance) GetMapIntelByCoords(string serverName, string coords)
+    public (string Lord, string Alliance) GetMapIntelByCoords(string serverName, string coords)
     {
         if (string.IsNullOrWhiteSpace(coords)) return (null, null);
 

@@ -290,6 +290,21 @@ namespace MibeFen.Services
             }
         }
 
+        private string? GetStringSafe(SqliteDataReader reader, string columnName)
+        {
+            int ordinal = GetOrdinalSafe(reader, columnName);
+            return ordinal < 0 || reader.IsDBNull(ordinal) ? null : Convert.ToString(reader.GetValue(ordinal));
+        }
+
+        private int GetIntSafe(SqliteDataReader reader, string columnName)
+        {
+            int ordinal = GetOrdinalSafe(reader, columnName);
+            return ordinal < 0 || reader.IsDBNull(ordinal) ? 0 : Convert.ToInt32(reader.GetValue(ordinal));
+        }
+
+        // A null parameter value must go to SQLite as DBNull.
+        private static object SafeParam(object? value) => value ?? DBNull.Value;
+
         // Helper to safely check if connection is unusable (prevents ObjectDisposedException logic)
         private bool IsConnectionUnusable()
         {
