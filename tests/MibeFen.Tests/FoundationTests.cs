@@ -9,13 +9,7 @@ namespace MibeFen.Tests
 {
     public class FoundationTests
     {
-        static FoundationTests()
-        {
-            // AppPaths lives under the user's application data: point that at a fresh folder.
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "mibefen-tests-" + Guid.NewGuid().ToString("N")));
-            SQLitePCL.Batteries_V2.Init();
-            AppPaths.Initialize();
-        }
+        static FoundationTests() => TestEnvironment.Init();
 
         [Fact]
         public void DatabaseManagerCreatesItsDatabaseAndReadsBackASavedAccount()
