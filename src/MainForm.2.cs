@@ -17,6 +17,7 @@ using System.Security.Principal;
 using MibeFen.Services;
 using MibeFen.Models;
 using MibeFen.Properties;
+using DarkMenuRenderer = Botfather.MapViewerForm.DarkMenuRenderer;
 
 namespace MibeFen
 {
@@ -223,7 +224,7 @@ namespace MibeFen
             // ------------------------
             var mnuFile = new ToolStripMenuItem("File");
             mnuFile.DropDownItems.Add(new ToolStripMenuItem("Settings", null, BtnOpenSettings_Click));
-            mnuFile.DropDownItems.Add(new ToolStripMenuItem("Proxy Management", null, (s, e) => { if (new ProxyManagementForm().ShowDialog(this) == DialogResult.OK) TriggerRefresh(); }));
+            mnuFile.DropDownItems.Add(new ToolStripMenuItem("Proxy Management", null, (s, e) => { if (new ProxySettingsForm(_dbManager!).ShowDialog(this) == DialogResult.OK) TriggerRefresh(); }));
             mnuFile.DropDownItems.Add(new ToolStripSeparator());
             mnuFile.DropDownItems.Add(new ToolStripMenuItem("📦 Create Backup...", null, BtnManualBackup_Click));
             mnuFile.DropDownItems.Add(new ToolStripMenuItem("🔄 Restore from Backup...", null, BtnRestoreBackup_Click));
@@ -271,7 +272,7 @@ namespace MibeFen
             {
                 _currentAppSettings.StartWithWindows = tsmiStartWithWindows.Checked;
                 SettingsManager.Save(_currentAppSettings);
-                BotfatherAutoStart.UpdateStartupRegistry(tsmiStartWithWindows.Checked);
+                ApplyRunAtStartupState(tsmiStartWithWindows.Checked);
             };
             mnuTools.DropDownItems.Add(tsmiStartWithWindows);
 
@@ -285,7 +286,7 @@ namespace MibeFen
             tsmiDisableFlashing.CheckedChanged += (s, e) => {
                 _currentAppSettings.DisableTaskbarFlashing = tsmiDisableFlashing.Checked;
                 SettingsManager.Save(_currentAppSettings);
-                UpdateTaskbarFlashingsState();
+                ApplyTaskbarFlashingState(_currentAppSettings.DisableTaskbarFlashing);
             };
             mnuTools.DropDownItems.Add(tsmiDisableFlashing);
             mnuTools.DropDownItems.Add(new ToolStripSeparator());
@@ -307,13 +308,13 @@ namespace MibeFen
             // --- V1.2.0: MANUAL WIN7 COMPATIBILITY SCANNER ---
             mnuTools.DropDownItems.Add(new ToolStripMenuItem("Set Windows 7 Compatibility on all bots", null, (s, e) =>
             {
-                CompatibilityManager.ScanAndFixAll(_currentAppSettings.StopAfterProfileDownload);
+                ApplyCompatibilityToAllBots(showMessage: true);
             }));
             mnuTools.DropDownItems.Add(new ToolStripMenuItem("🛠️ Repair Future Timestamps", null, (s, e) => RepairFutureTimestamps()));
 
             mnuTools.DropDownItems.Add(new ToolStripSeparator());
 
-            var tsmiSyncFlash = new ToolStripMenuItem();
+            var tsmiSyncFlash = new ToolStripMenuItem("🔄 Sync Flash Data to Flash Player");
             tsmiSyncFlash.Click += FlashConfigSync_Click;
             mnuTools.DropDownItems.Add(tsmiSyncFlash);
             mnuTools.DropDownItems.Add(new ToolStripSeparator());
@@ -414,7 +415,7 @@ namespace MibeFen
             // Help
             // ------------------------
             var mnuHelp = new ToolStripMenuItem("Help");
-            mnuHelp.DropDownItems.Add(new ToolStripMenuItem("Check for Updates", null, async (s, e) => await UpdateManager.CheckForUpdatesAsync(this, showNoUpdateMessage: true, forceDownload: true)));
+            mnuHelp.DropDownItems.Add(new ToolStripMenuItem("Check for Updates", null, async (s, e) => await CheckForUpdatesAsync(silentIfUpToDate: false)));
 
             // V1.9.0: Add Beta Updates Toggle
             var tsmiBetaUpdates = new ToolStripMenuItem("Download Beta Updates")
@@ -434,7 +435,8 @@ namespace MibeFen
                 if (MessageBox.Show("This will roll back the application to the last stable release.\nThe app will restart.\n\nContinue?", "Confirm Rollback", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {
                     string exe = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                    await UpdateManager.DownloadAndInstallStableAsync(exe);
+                    await UpdateService.CheckForUpdatesAsync(_currentAppSettings, _currentVersionString);
+                    await UpdateService.DownloadUpdateAsync(UpdateService.LatestStableVersion.ToString(), this);
                 }
             }));
 
@@ -445,7 +447,7 @@ namespace MibeFen
             mnuHelp.DropDownItems.Add(new ToolStripSeparator());
             // HasDonated is set and saved only when the dialog returns OK.
             mnuHelp.DropDownItems.Add(new ToolStripMenuItem("Support NEAT Botfather", null, (s, e) => { if (new DonateForm().ShowDialog(this) == DialogResult.OK) { _currentAppSettings.HasDonated = true; SettingsManager.Save(_currentAppSettings); CheckDonateButtonVisibility(); } }));
-            mnuHelp.DropDownItems.Add(new ToolStripMenuItem("About The NEAT Botfather", null, (s, e) => { new AboutForm().ShowDialog(this); }));
+            mnuHelp.DropDownItems.Add(new ToolStripMenuItem("About The NEAT Botfather", null, (s, e) => { new AboutForm(_currentVersionString, UpdateService.LatestStableVersion).ShowDialog(this); }));
             _mainMenuStrip.Items.Add(mnuHelp);
 
             // Assign MenuStrip

@@ -441,6 +441,7 @@ namespace MibeFen
             // UI HOOK: Bottom Right Donate Button
             var picDonate = new PictureBox 
             { 
+                Name = "picDonate",
                 SizeMode = PictureBoxSizeMode.AutoSize, 
                 Cursor = Cursors.Hand,
                 Anchor = AnchorStyles.Bottom | AnchorStyles.Right

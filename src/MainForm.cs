@@ -324,6 +324,8 @@ namespace MibeFen
                 if (_dbManager != null)
                 {
                     _monitorService = new ProcessMonitorService(_dbManager, _processEntriesBindingList, _currentAppSettings, Log);
+                    AutomationManager.Register(_monitorService, _processEntriesBindingList);
+                    _pokeQueueProcessor = new PokeQueueProcessor(_dbManager, _processEntriesBindingList, _monitorService, Log);
                     Log(LogLevel.Info, $"[Benchmark] Monitor Service Initialized: {sw.ElapsedMilliseconds}ms", "Startup");
 
                     // This callback is raised by the listener. Invoke runs the launch on the UI
@@ -468,8 +470,8 @@ namespace MibeFen
                     ApplyTaskbarFlashingState(_currentAppSettings.DisableTaskbarFlashing);
                     ApplyRunAtStartupState(_currentAppSettings.StartWithWindows);
                     FileLogger.CleanOldLogs(30);
-                    ApplyCompatibilityToAllBots(silent: false);
-                    await CheckForUpdatesAsync(isStartupSilent: true);
+                    ApplyCompatibilityToAllBots(showMessage: false);
+                    await CheckForUpdatesAsync(silentIfUpToDate: true);
                 });
 
                 sw.Stop();

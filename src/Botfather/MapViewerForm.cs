@@ -136,7 +136,7 @@ namespace Botfather
         /// in a menu using this renderer therefore draws in lime green, whatever colour the item
         /// was created with.
         /// </summary>
-        private class DarkMenuRenderer : ToolStripProfessionalRenderer
+        internal class DarkMenuRenderer : ToolStripProfessionalRenderer
         {
             public DarkMenuRenderer() : base(new DarkMenuColors()) { }
             

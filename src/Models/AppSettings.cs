@@ -45,6 +45,8 @@ namespace MibeFen.Models
         public string? GlobalAdditionalArguments { get; set; } = null;
         public string? NEATOKey { get; set; } = null;
         public bool EnableBetaUpdates { get; set; } = false;
+        public string UpdateServerUrl { get; set; } = "http://localhost:8099/";
+        public bool HasDonated { get; set; } = false;
         public bool EnableDailyReboot { get; set; } = false;
         /// <summary>
         /// Kept as 24-hour "HH:mm" text, like the default "04:00", rather than as a TimeSpan.

@@ -289,6 +289,9 @@ namespace MibeFen.Models
             }
         }
 
+        /// <summary>The account's login as automation code names it: (username = Email, server).</summary>
+        public (string username, string server) Account => (Email, Server);
+
         public Dictionary<string, DateTime> LastLaunchAttemptTimePerProxy { get; set; } = new Dictionary<string, DateTime>();
         public DateTime ImportDate { get; set; } = DateTime.Now;
 

@@ -33,7 +33,7 @@ namespace MibeFen.Services
         }
 
         /// <summary>Starts the bot for the account with its arguments, the global ones and a proxy when it uses one.</summary>
-        public bool LaunchProcess(ProcessEntry entry, string? proxyAddress, bool requestFocus = false)
+        public bool LaunchProcess(ProcessEntry entry, string? proxyAddress = null, bool requestFocus = false)
         {
             string exe = !string.IsNullOrWhiteSpace(entry.ExecutablePath) ? entry.ExecutablePath : _settings.DefaultExecutablePath ?? "";
             if (string.IsNullOrWhiteSpace(exe) || !File.Exists(exe))
@@ -72,7 +72,7 @@ namespace MibeFen.Services
         }
 
         /// <summary>Ends the process and marks the account that ran it as stopped.</summary>
-        public bool KillProcessById(int processId, string reason)
+        public bool KillProcessById(int processId, string reason = "Manual")
         {
             bool killed = false;
             try
