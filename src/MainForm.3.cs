@@ -254,7 +254,7 @@ namespace MibeFen
             
             // This is a Windows time zone ID, so the clock follows that zone and its
             // daylight-saving rules, not the machine's local zone.
-            TimeZoneInfo centralZone = TimeZoneInfo.FindSystemTimeZoneById("Central Standard Time");
+            TimeZoneInfo centralZone = TimeZoneInfo.FindSystemTimeZoneById(Environment.OSVersion.Platform == PlatformID.Unix ? "America/Chicago" : "Central Standard Time");
             _lblClock.Text = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, centralZone).ToString("HH:mm:ss");
             _panelRight.Controls.Add(_lblClock);
             rpCurrentY += _lblClock.Height + 15;

@@ -456,8 +456,8 @@ namespace MibeFen
                     UpdatePauseUI(); 
                     if (_lblClock != null && !_lblClock.IsDisposed) {
                         // The clock always shows Central time whatever the machine's zone, in
-                        // 24-hour format. The zone is looked up by its Windows ID on every tick.
-                        var cst = TimeZoneInfo.FindSystemTimeZoneById("Central Standard Time");
+                        // 24-hour format. The zone is looked up on every tick (its IANA ID on Unix).
+                        var cst = TimeZoneInfo.FindSystemTimeZoneById(Environment.OSVersion.Platform == PlatformID.Unix ? "America/Chicago" : "Central Standard Time");
                         var cstTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, cst);
                         _lblClock.Text = cstTime.ToString("HH:mm:ss");
                     }
