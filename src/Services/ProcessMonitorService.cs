@@ -92,6 +92,8 @@ namespace MibeFen.Services
             foreach (var entry in _entries.Where(e => e.ProcessId == processId).ToList())
             {
                 MarkStopped(entry);
+                // A manual stop is kept: keep-alive does not start the account again until it is started by hand.
+                if (reason == "Manual") { entry.Status = "Stopped (Manual)"; _db.UpdateAccount(entry); }
                 _log(LogLevel.Info, $"Stopped [{entry.Server}] {entry.Email} ({reason}).", nameof(ProcessMonitorService), null);
             }
             return killed;
@@ -121,7 +123,8 @@ namespace MibeFen.Services
                         MarkStopped(entry);
                     }
                     bool cooledDown = !entry.LastLaunchAttemptTime.HasValue || (DateTime.Now - entry.LastLaunchAttemptTime.Value).TotalSeconds >= _settings.ProcessCooldownSeconds;
-                    if (!_stopped && entry.KeepAlive && _settings.EnableAutoStart && cooledDown && entry.LastLaunched.HasValue)
+                    bool paused = MainForm.AutoStartResumeTime.HasValue && DateTime.Now < MainForm.AutoStartResumeTime.Value;
+                    if (!_stopped && !paused && entry.KeepAlive && entry.Status != "Stopped (Manual)" && _settings.EnableAutoStart && cooledDown && entry.LastLaunched.HasValue)
                         LaunchProcess(entry, null);
                 }
             }
