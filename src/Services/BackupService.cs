@@ -304,9 +304,9 @@ namespace MibeFen.Services
         {
             int count = 0;
             // The \\?\ prefix lifts the 260-character path limit and needs an absolute path.
-            // Already-prefixed paths pass unchanged, as in the recursive calls.
-            string extendedSource = sourceDir.StartsWith(@"\\?\") ? sourceDir : @"\\?\" + Path.GetFullPath(sourceDir);
-            string extendedTarget = targetDir.StartsWith(@"\\?\") ? targetDir : @"\\?\" + Path.GetFullPath(targetDir);
+            // Already-prefixed paths pass unchanged, as in the recursive calls; Unix paths take no prefix.
+            string extendedSource = sourceDir.StartsWith(@"\\?\") || Path.DirectorySeparatorChar == '/' ? sourceDir : @"\\?\" + Path.GetFullPath(sourceDir);
+            string extendedTarget = targetDir.StartsWith(@"\\?\") || Path.DirectorySeparatorChar == '/' ? targetDir : @"\\?\" + Path.GetFullPath(targetDir);
 
             if (!Directory.Exists(extendedTarget)) Directory.CreateDirectory(extendedTarget);
 
@@ -349,8 +349,8 @@ namespace MibeFen.Services
             {
                 string currentFolder = folders.Pop();
                 // The prefix is added without resolving the path, so sourceDirectoryName should be
-                // absolute.
-                string extendedFolder = currentFolder.StartsWith(@"\\?\") ? currentFolder : @"\\?\" + currentFolder;
+                // absolute. It is a Windows long-path prefix, so Unix paths go without it.
+                string extendedFolder = currentFolder.StartsWith(@"\\?\") || Path.DirectorySeparatorChar == '/' ? currentFolder : @"\\?\" + currentFolder;
 
                 foreach (string file in Directory.GetFiles(extendedFolder))
                 {
