@@ -25,7 +25,7 @@ namespace MibeFen.Services
             using (var serverConn = new SqliteConnection(connStr))
             {
                 serverConn.Open();
-                EnsureServerDatabaseInitialized(serverConn, server, "POST_DYNAMIC_TOKEN_SHIELD_!@#");
+                EnsureServerDatabaseInitialized(serverConn, server);
 
                 var existingAcctDb = GetAccount(server, email);
                 if (!string.IsNullOrWhiteSpace(payload.Alliance) && payload.Alliance != "-UNALLIED-")
