@@ -297,7 +297,7 @@ namespace MibeFen
                 // Any account whose state is not Stopped counts as running. A null filtered list
                 // or an empty result sends nothing. The restart task is not awaited.
                 var running = _filteredEntries?.Where(x =>
-                    AutomationManager.GetState(x.Account.username) != MibeFen.Models.WindowState.Stopped
+                    AutomationManager.GetState(x.Account.username, x.Account.server) != MibeFen.Models.WindowState.Stopped
                 ).ToList();
 
                 if (running != null && running.Count > 0)

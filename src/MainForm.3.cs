@@ -442,6 +442,7 @@ namespace MibeFen
             var picDonate = new PictureBox 
             { 
                 Name = "picDonate",
+                Visible = !_currentAppSettings.HasDonated,
                 SizeMode = PictureBoxSizeMode.AutoSize, 
                 Cursor = Cursors.Hand,
                 Anchor = AnchorStyles.Bottom | AnchorStyles.Right

@@ -500,6 +500,7 @@ namespace MibeFen
             // Window geometry is saved before services are stopped.
             SaveWindowState();
             if (_monitorService != null) _monitorService.StopHttpListener(); 
+            _tcpListenerService?.Stop();
             if (_reportProcessorService != null) _reportProcessorService.Stop();
             _licenseMonitor?.Stop();
             _licenseMonitor?.Dispose();

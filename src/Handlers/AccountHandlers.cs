@@ -185,7 +185,7 @@ namespace MibeFen.Handlers
         }
     }
 
-    /// <summary>Stops the running bot of an account ("server", "email") and marks it stopped.</summary>
+    /// <summary>Stops the running bot of an account ("server", "email") through the main window's monitor, as a manual stop.</summary>
     public class ApiStopHandler : IRouteHandler
     {
         private readonly DatabaseManager _db;
@@ -210,14 +210,11 @@ namespace MibeFen.Handlers
                     var account = _db.GetAccount(server, email);
                     if (account == null || !account.ProcessId.HasValue)
                         return Task.FromResult(("{\"error\":\"Process not found or offline.\"}", 404, "application/json"));
-                    try
-                    {
-                        using (var proc = Process.GetProcessById(account.ProcessId.Value)) { proc.Kill(); proc.WaitForExit(5000); }
-                    }
-                    catch (ArgumentException) { } // already gone
-                    account.ProcessId = null;
-                    account.Status = "Stopped";
-                    _db.UpdateAccount(account);
+                    var monitor = AutomationManager.Monitor;
+                    if (monitor == null)
+                        return Task.FromResult(("{\"error\":\"The process monitor is not running.\"}", 503, "application/json"));
+                    // A manual stop is kept: keep-alive does not start the bot again.
+                    monitor.KillProcessById(account.ProcessId.Value, "Manual");
                     _logAction(LogLevel.Info, $"Remote Stop for {email} on {server} via Dashboard.", "API", null);
                     return Task.FromResult(("{\"success\":true}", 200, "application/json"));
                 }

@@ -26,12 +26,10 @@ namespace MibeFen.Handlers
     /// <summary>Serves the dashboard page (the same embedded dashboard.html as /SERVER).</summary>
     public class UIDashboardHandler : IRouteHandler
     {
-        private readonly DatabaseManager _db;
         private readonly Action<LogLevel, string, string, Exception?> _logAction;
 
         public UIDashboardHandler(DatabaseManager db, Action<LogLevel, string, string, Exception?> logAction)
         {
-            _db = db;
             _logAction = logAction;
         }
 
@@ -130,16 +128,19 @@ namespace MibeFen.Handlers
         }
     }
 
-    /// <summary>GET returns the saved settings; POST writes the posted values over them and saves.</summary>
+    /// <summary>GET returns the settings the program runs with; POST writes the posted values over them and saves.</summary>
     public class ApiSettingsHandler : IRouteHandler
     {
+        private readonly AppSettings _appSettings;
+        public ApiSettingsHandler(AppSettings appSettings) => _appSettings = appSettings;
+
         public Task<(string, int, string)> HandleAsync(HttpListenerContext context, string requestBody)
         {
             try
             {
                 if (context.Request.HttpMethod == "POST")
                 {
-                    var settings = SettingsManager.Load();
+                    var settings = _appSettings;
                     var posted = JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, JsonElement>>(requestBody) ?? new System.Collections.Generic.Dictionary<string, JsonElement>();
                     foreach (var kv in posted)
                     {
@@ -150,7 +151,7 @@ namespace MibeFen.Handlers
                     SettingsManager.Save(settings);
                     return Task.FromResult(("{\"success\":true}", 200, "application/json"));
                 }
-                return Task.FromResult((JsonSerializer.Serialize(SettingsManager.Load()), 200, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(_appSettings), 200, "application/json"));
             }
             catch (Exception ex)
             {

@@ -15,15 +15,18 @@ namespace MibeFen.Services
         private static ProcessMonitorService? _monitor;
         private static IList<ProcessEntry> _entries = new List<ProcessEntry>();
 
+        /// <summary>The main window's monitor, through which the web API stops bots as the grid does.</summary>
+        public static ProcessMonitorService? Monitor => _monitor;
+
         public static void Register(ProcessMonitorService monitor, IList<ProcessEntry> entries)
         {
             _monitor = monitor;
             _entries = entries;
         }
 
-        public static WindowState GetState(string username)
+        public static WindowState GetState(string username, string server)
         {
-            var entry = _entries.ToList().FirstOrDefault(e => string.Equals(e.Email, username, StringComparison.OrdinalIgnoreCase) && e.ProcessId.HasValue);
+            var entry = _entries.ToList().FirstOrDefault(e => string.Equals(e.Email, username, StringComparison.OrdinalIgnoreCase) && string.Equals(e.Server, server, StringComparison.OrdinalIgnoreCase) && e.ProcessId.HasValue);
             if (entry == null) return WindowState.Stopped;
             try
             {
@@ -40,7 +43,7 @@ namespace MibeFen.Services
             for (int i = 0; i < accounts.Count; i++)
             {
                 var entry = accounts[i];
-                bool running = GetState(entry.Email) == WindowState.Running;
+                bool running = GetState(entry.Email, entry.Server) == WindowState.Running;
                 if (action != AccountAction.Start && running) _monitor.KillProcessById(entry.ProcessId!.Value, action.ToString());
                 if (action == AccountAction.Restart || (action == AccountAction.Start && !running))
                 {

@@ -158,6 +158,9 @@ namespace MibeFen.Services
                     }
                     catch { Console.WriteLine("TargetScope column already exists or DB is locked."); }
 
+                    // Without a settings file, SettingsManager takes over the legacy AppSettings table first.
+                    SettingsManager.Load(this);
+
                     // Drop the legacy AppSettings table
                     using (var dropCmd = _connection.CreateCommand())
                     {

@@ -42,7 +42,17 @@ namespace MibeFen.Services
                 return false;
             }
             if (entry.Proxy && string.IsNullOrWhiteSpace(proxyAddress))
-                proxyAddress = _db.GetAllProxies().Where(p => p.IsActive).OrderBy(p => entry.LastLaunchAttemptTimePerProxy.TryGetValue(p.ProxyAddress, out var t) ? t : DateTime.MinValue).FirstOrDefault()?.ProxyAddress;
+            {
+                // A proxy is not reused by any account within ProxyCooldownSeconds of its last launch.
+                var active = _db.GetAllProxies().Where(p => p.IsActive).ToList();
+                DateTime lastUse(string address) => _entries.ToList().Append(entry).Select(e => e.LastLaunchAttemptTimePerProxy.TryGetValue(address, out var t) ? t : DateTime.MinValue).Max();
+                proxyAddress = active.Where(p => (DateTime.Now - lastUse(p.ProxyAddress)).TotalSeconds >= _settings.ProxyCooldownSeconds).OrderBy(p => lastUse(p.ProxyAddress)).FirstOrDefault()?.ProxyAddress;
+                if (proxyAddress == null && active.Count > 0)
+                {
+                    _log(LogLevel.Warning, $"Cannot start [{entry.Server}] {entry.Email} yet: every proxy was used within the last {_settings.ProxyCooldownSeconds} s.", nameof(ProcessMonitorService), null);
+                    return false;
+                }
+            }
 
             string args = CommandLineParser.ReconstructCommandLine(entry, proxyAddress, _settings.NEATOKey);
             if (!string.IsNullOrWhiteSpace(_settings.GlobalAdditionalArguments)) args = (args + " " + _settings.GlobalAdditionalArguments).Trim();
@@ -99,11 +109,16 @@ namespace MibeFen.Services
             return killed;
         }
 
-        /// <summary>Checks every account's process, refreshes CPU and memory, and restarts keep-alive accounts whose bot died.</summary>
+        /// <summary>
+        /// Checks every account's process, refreshes CPU and memory, stops bots of accounts without
+        /// keep-alive after AutoStopMinutes, and starts keep-alive accounts that are not running,
+        /// LaunchDelayMs apart.
+        /// </summary>
         public void PerformMonitoringCycle()
         {
             lock (_cycleLock)
             {
+                bool launched = false;
                 foreach (var entry in _entries.ToList())
                 {
                     if (entry.ProcessId.HasValue && TryGetLiveProcess(entry.ProcessId.Value, out var process))
@@ -115,6 +130,8 @@ namespace MibeFen.Services
                             entry.CpuUsage = $"{SampleCpu(process):0.0}%";
                             if (string.IsNullOrEmpty(entry.Status) || entry.Status.StartsWith("Stopped")) entry.Status = "Running";
                         }
+                        if (_settings.EnableAutoStop && !entry.KeepAlive && entry.InternalSessionStartTime.HasValue && (DateTime.Now - entry.InternalSessionStartTime.Value).TotalMinutes >= _settings.AutoStopMinutes)
+                            KillProcessById(entry.ProcessId.Value, "Auto Stop");
                         continue;
                     }
                     if (entry.ProcessId.HasValue)
@@ -124,8 +141,11 @@ namespace MibeFen.Services
                     }
                     bool cooledDown = !entry.LastLaunchAttemptTime.HasValue || (DateTime.Now - entry.LastLaunchAttemptTime.Value).TotalSeconds >= _settings.ProcessCooldownSeconds;
                     bool paused = MainForm.AutoStartResumeTime.HasValue && DateTime.Now < MainForm.AutoStartResumeTime.Value;
-                    if (!_stopped && !paused && entry.KeepAlive && entry.Status != "Stopped (Manual)" && _settings.EnableAutoStart && cooledDown && entry.LastLaunched.HasValue)
-                        LaunchProcess(entry, null);
+                    if (!_stopped && !paused && entry.KeepAlive && entry.Status != "Stopped (Manual)" && _settings.EnableAutoStart && cooledDown)
+                    {
+                        if (launched) System.Threading.Thread.Sleep(_settings.LaunchDelayMs);
+                        launched = LaunchProcess(entry, null) || launched;
+                    }
                 }
             }
         }
@@ -144,13 +164,18 @@ namespace MibeFen.Services
                 {
                     existing.ProcessId = found.ProcessId;
                     existing.Status = "Running";
+                    _db.UpdateAccount(existing);
                     continue;
                 }
-                found.Status = "Running";
                 found.KeepAlive = _settings.DefaultKeepAliveForNew;
                 found.SortOrder = _settings.DefaultSortOrderForNew;
                 _db.AddOrUpdateAccount(found);
-                _entries.Add(_db.GetAccount(found.Server, found.Email) ?? found);
+                // The stored row has the Id; the running bot's PID and status go onto it.
+                var stored = _db.GetAccount(found.Server, found.Email) ?? found;
+                stored.ProcessId = found.ProcessId;
+                stored.Status = "Running";
+                _db.UpdateAccount(stored);
+                _entries.Add(stored);
                 added++;
             }
             return added;

@@ -22,6 +22,9 @@ namespace MibeFen.Services
                 {
                     if (File.Exists(SettingsFile))
                         return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsFile)) ?? new AppSettings();
+                    // No settings file yet: settings kept in the old AppSettings table are taken over and saved here.
+                    var legacy = db?.GetLegacyAppSettings();
+                    if (legacy != null) { Save(legacy); return legacy; }
                 }
                 catch (Exception ex)
                 {

@@ -66,7 +66,7 @@ namespace MibeFen.Services
             _handlers.Add("/api/logs", new ApiLogsHandler(_appSettings)); 
             _handlers.Add("/api/servers", new ApiServersHandler(_dbManager));
             _handlers.Add("/api/heroes", new ApiHeroesHandler(_dbManager));
-            _handlers.Add("/api/settings", new ApiSettingsHandler());
+            _handlers.Add("/api/settings", new ApiSettingsHandler(_appSettings));
             _handlers.Add("/api/proxies", new ApiProxiesHandler(_dbManager));
             _handlers.Add("/api/account/details", new ApiAccountDetailsHandler(_dbManager));
             _handlers.Add("/api/c2", new ApiC2Handler(_dbManager));

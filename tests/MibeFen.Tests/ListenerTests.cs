@@ -1,4 +1,6 @@
 using System;
+using System.ComponentModel;
+using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -18,8 +20,12 @@ namespace MibeFen.Tests
             using (var db = new DatabaseManager())
             using (var client = new HttpClient { BaseAddress = new Uri("http://localhost:8025/") })
             {
-                db.AddOrUpdateAccount(new ProcessEntry { Server = "us5", Email = "web@example.com" });
-                var listener = new TcpRequestListenerService(db, new AppSettings(), (l, m, s, e) => { }, (server, email) => { });
+                db.AddOrUpdateAccount(new ProcessEntry { Server = "us5", Email = "web@example.com", KeepAlive = true });
+                var settings = new AppSettings { DefaultExecutablePath = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/fake-bot.sh")), ProcessCooldownSeconds = 0 };
+                var entries = new BindingList<ProcessEntry>();
+                var monitor = new ProcessMonitorService(db, entries, settings, (l, m, s, e) => { });
+                AutomationManager.Register(monitor, entries);
+                var listener = new TcpRequestListenerService(db, settings, (l, m, s, e) => { }, (server, email) => { });
                 listener.Start();
                 try
                 {
@@ -35,6 +41,21 @@ namespace MibeFen.Tests
 
                     var denied = await client.PostAsync("diplomacy", new StringContent("{\"server\":\"us5\"}", Encoding.UTF8, "application/json"));
                     Assert.Equal(403, (int)denied.StatusCode);
+
+                    // Settings posted to the API change the settings the program runs with.
+                    var posted = await client.PostAsync("api/settings", new StringContent("{\"LaunchDelayMs\":4321}", Encoding.UTF8, "application/json"));
+                    Assert.Equal(200, (int)posted.StatusCode);
+                    Assert.Equal(4321, settings.LaunchDelayMs);
+
+                    // A keep-alive bot stopped through the API stays stopped after a monitoring cycle.
+                    var entry = db.GetAccount("us5", "web@example.com");
+                    entries.Add(entry);
+                    Assert.True(monitor.LaunchProcess(entry));
+                    var stop = await client.PostAsync("api/stop", new StringContent("{\"server\":\"us5\",\"email\":\"web@example.com\"}", Encoding.UTF8, "application/json"));
+                    Assert.Equal(200, (int)stop.StatusCode);
+                    monitor.PerformMonitoringCycle();
+                    Assert.Null(entry.ProcessId);
+                    Assert.Equal("Stopped (Manual)", db.GetAccount(entry.Id).Status);
                 }
                 finally { listener.Stop(); }
             }

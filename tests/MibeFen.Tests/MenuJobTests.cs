@@ -30,14 +30,16 @@ namespace MibeFen.Tests
                 db.AddOrUpdateAccount(new ProcessEntry { Server = "us7", Email = "restart@example.com", KeepAlive = true });
                 var entry = db.GetAccount("us7", "restart@example.com");
                 entries.Add(entry);
-                Assert.Equal(WindowState.Stopped, AutomationManager.GetState(entry.Account.username));
+                Assert.Equal(WindowState.Stopped, AutomationManager.GetState(entry.Account.username, entry.Account.server));
 
                 Assert.True(monitor.LaunchProcess(entry));
                 int first = entry.ProcessId!.Value;
-                Assert.Equal(WindowState.Running, AutomationManager.GetState(entry.Account.username));
+                Assert.Equal(WindowState.Running, AutomationManager.GetState(entry.Account.username, entry.Account.server));
+                // The same login on another server is another account: it is not running.
+                Assert.Equal(WindowState.Stopped, AutomationManager.GetState(entry.Account.username, "us7b"));
                 await AutomationManager.ProcessRequestsAsync(entries.ToList(), AccountAction.Restart, 0, settings);
                 Assert.NotEqual(first, entry.ProcessId);
-                Assert.Equal(WindowState.Running, AutomationManager.GetState(entry.Account.username));
+                Assert.Equal(WindowState.Running, AutomationManager.GetState(entry.Account.username, entry.Account.server));
 
                 monitor.KillProcessById(entry.ProcessId!.Value);
                 monitor.PerformMonitoringCycle();

@@ -30,7 +30,9 @@ namespace MibeFen.Tests
                 Assert.True(monitor.LaunchProcess(entry, null));
                 int pid = entry.ProcessId!.Value;
                 Assert.Equal("Running", entry.Status);
-                string cmdline = File.ReadAllText($"/proc/{pid}/cmdline").Replace('\0', ' ');
+                string cmdline = "";
+                for (int i = 0; i < 50 && !cmdline.Contains("-server"); i++, System.Threading.Thread.Sleep(50)) // the child may not have exec'd yet
+                    cmdline = File.ReadAllText($"/proc/{pid}/cmdline").Replace('\0', ' ');
                 Assert.Contains("-server us2", cmdline);
                 Assert.Contains("-global yes", cmdline);
 
@@ -67,6 +69,58 @@ namespace MibeFen.Tests
                 Assert.NotNull(entry.ProcessId);
                 Assert.NotEqual(first, entry.ProcessId);
                 monitor.KillProcessById(entry.ProcessId!.Value, "test");
+            }
+        }
+
+        [Fact]
+        public void AutoStartStartsNeverLaunchedKeepAliveAccountsAndAutoStopEndsOnlyTheOthers()
+        {
+            using (var db = new DatabaseManager())
+            {
+                var settings = new AppSettings { DefaultExecutablePath = StandIn, EnableAutoStop = true, AutoStopMinutes = 1, LaunchDelayMs = 0 };
+                var entries = new BindingList<ProcessEntry>();
+                var monitor = new ProcessMonitorService(db, entries, settings, (l, m, s, e) => { });
+                db.AddOrUpdateAccount(new ProcessEntry { Server = "us4", Email = "kept@example.com", KeepAlive = true });
+                db.AddOrUpdateAccount(new ProcessEntry { Server = "us4", Email = "timed@example.com", KeepAlive = false });
+                var kept = db.GetAccount("us4", "kept@example.com");
+                var timed = db.GetAccount("us4", "timed@example.com");
+                entries.Add(kept);
+                entries.Add(timed);
+
+                monitor.PerformMonitoringCycle();
+                Assert.NotNull(kept.ProcessId);
+                Assert.Null(timed.ProcessId);
+                Assert.True(monitor.LaunchProcess(timed));
+                int timedPid = timed.ProcessId!.Value;
+
+                kept.InternalSessionStartTime = timed.InternalSessionStartTime = DateTime.Now.AddMinutes(-2);
+                monitor.PerformMonitoringCycle();
+                Assert.NotNull(kept.ProcessId);
+                Assert.Null(timed.ProcessId);
+                Assert.Throws<ArgumentException>(() => Process.GetProcessById(timedPid));
+                monitor.KillProcessById(kept.ProcessId!.Value);
+            }
+        }
+
+        [Fact]
+        public void AutoDetectShowsAHandStartedBotAsRunningAndStopEndsIt()
+        {
+            using (var db = new DatabaseManager())
+            using (var bot = Process.Start(new ProcessStartInfo(StandIn, "-server us31 -username gamma@example.com -password pw3 -title Gamma") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                var settings = new AppSettings { DefaultExecutablePath = StandIn, EnableAutoStart = false };
+                var entries = new BindingList<ProcessEntry>();
+                var monitor = new ProcessMonitorService(db, entries, settings, (l, m, s, e) => { });
+                System.Threading.Thread.Sleep(300);
+
+                Assert.True(monitor.AutoDiscoverRunningAccounts() >= 1);
+                var found = entries.Single(e => e.Email == "gamma@example.com");
+                Assert.Equal(bot.Id, found.ProcessId);
+                Assert.Equal("Running", db.GetAccount(found.Id).Status);
+                Assert.Equal(bot.Id, db.GetAccount(found.Id).ProcessId);
+
+                monitor.KillProcessById(bot.Id);
+                Assert.True(bot.WaitForExit(5000));
             }
         }
     }
