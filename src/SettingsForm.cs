@@ -312,6 +312,7 @@ namespace MibeFen
             _lblLaunchDelay.Text = "Launch Delay (ms):";
             StyleLabel(_lblLaunchDelay, labelFont);
             _numLaunchDelay.Width = smallNumWidth;
+            _numLaunchDelay.Maximum = 60000; // milliseconds: the default 0-100 range cut the 1000 ms default to 100
             PlaceControlPair(_lblLaunchDelay, _numLaunchDelay, panelSideMargin, controlXPosition, ref currentY, yIncrement, _settingsInputControlsPanel);
 
             _lblProcessCooldown.Text = "Account Cooldown (s):";

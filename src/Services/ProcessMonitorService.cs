@@ -130,7 +130,9 @@ namespace MibeFen.Services
                             entry.CpuUsage = $"{SampleCpu(process):0.0}%";
                             if (string.IsNullOrEmpty(entry.Status) || entry.Status.StartsWith("Stopped")) entry.Status = "Running";
                         }
-                        if (_settings.EnableAutoStop && !entry.KeepAlive && entry.InternalSessionStartTime.HasValue && (DateTime.Now - entry.InternalSessionStartTime.Value).TotalMinutes >= _settings.AutoStopMinutes)
+                        // A bot this monitor did not start itself (remote start, discovered) counts from when it is first seen.
+                        entry.InternalSessionStartTime ??= DateTime.Now;
+                        if (_settings.EnableAutoStop && !entry.KeepAlive && (DateTime.Now - entry.InternalSessionStartTime.Value).TotalMinutes >= _settings.AutoStopMinutes)
                             KillProcessById(entry.ProcessId.Value, "Auto Stop");
                         continue;
                     }
@@ -253,6 +255,7 @@ namespace MibeFen.Services
         {
             if (entry.ProcessId.HasValue) _cpuSamples.Remove(entry.ProcessId.Value);
             entry.ProcessId = null;
+            entry.InternalSessionStartTime = null;
             entry.Status = "Stopped";
             entry.CpuUsage = "";
             entry.MemoryUsage = "";
