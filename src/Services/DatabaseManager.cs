@@ -56,6 +56,10 @@ namespace MibeFen.Services
                     command.ExecuteNonQuery(); // Execute as non-query
                 }
 
+                // Without a settings file, SettingsManager takes over the legacy AppSettings table
+                // before InitializeDatabase drops it.
+                SettingsManager.Load(this);
+
                 // Initialize and Sanitize
                 InitializeDatabase();
                 // Cleanup must come after InitializeDatabase because it writes to Accounts, which
@@ -157,9 +161,6 @@ namespace MibeFen.Services
                         TryAddColumn(command, "ScheduledTasks", "TargetScope", "TEXT DEFAULT 'ANY'");
                     }
                     catch { Console.WriteLine("TargetScope column already exists or DB is locked."); }
-
-                    // Without a settings file, SettingsManager takes over the legacy AppSettings table first.
-                    SettingsManager.Load(this);
 
                     // Drop the legacy AppSettings table
                     using (var dropCmd = _connection.CreateCommand())

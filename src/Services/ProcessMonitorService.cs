@@ -45,8 +45,11 @@ namespace MibeFen.Services
             {
                 // A proxy is not reused by any account within ProxyCooldownSeconds of its last launch.
                 var active = _db.GetAllProxies().Where(p => p.IsActive).ToList();
-                DateTime lastUse(string address) => _entries.ToList().Append(entry).Select(e => e.LastLaunchAttemptTimePerProxy.TryGetValue(address, out var t) ? t : DateTime.MinValue).Max();
-                proxyAddress = active.Where(p => (DateTime.Now - lastUse(p.ProxyAddress)).TotalSeconds >= _settings.ProxyCooldownSeconds).OrderBy(p => lastUse(p.ProxyAddress)).FirstOrDefault()?.ProxyAddress;
+                var launchers = _entries.ToList().Append(entry).ToList();
+                proxyAddress = active
+                    .Select(p => (Address: p.ProxyAddress, LastUse: launchers.Max(e => e.LastLaunchAttemptTimePerProxy.TryGetValue(p.ProxyAddress, out var t) ? t : DateTime.MinValue)))
+                    .Where(p => (DateTime.Now - p.LastUse).TotalSeconds >= _settings.ProxyCooldownSeconds)
+                    .OrderBy(p => p.LastUse).FirstOrDefault().Address;
                 if (proxyAddress == null && active.Count > 0)
                 {
                     _log(LogLevel.Warning, $"Cannot start [{entry.Server}] {entry.Email} yet: every proxy was used within the last {_settings.ProxyCooldownSeconds} s.", nameof(ProcessMonitorService), null);
@@ -161,24 +164,20 @@ namespace MibeFen.Services
             foreach (var found in DiscoverRunningBots())
             {
                 if (string.IsNullOrWhiteSpace(found.Server) || string.IsNullOrWhiteSpace(found.Email)) continue;
-                var existing = _entries.FirstOrDefault(e => e.Server.Equals(found.Server, StringComparison.OrdinalIgnoreCase) && e.Email.Equals(found.Email, StringComparison.OrdinalIgnoreCase));
-                if (existing != null)
+                var account = _entries.FirstOrDefault(e => e.Server.Equals(found.Server, StringComparison.OrdinalIgnoreCase) && e.Email.Equals(found.Email, StringComparison.OrdinalIgnoreCase));
+                if (account == null)
                 {
-                    existing.ProcessId = found.ProcessId;
-                    existing.Status = "Running";
-                    _db.UpdateAccount(existing);
-                    continue;
+                    found.KeepAlive = _settings.DefaultKeepAliveForNew;
+                    found.SortOrder = _settings.DefaultSortOrderForNew;
+                    _db.AddOrUpdateAccount(found);
+                    // The stored row has the Id that UpdateAccount below matches on.
+                    account = _db.GetAccount(found.Server, found.Email) ?? found;
+                    _entries.Add(account);
+                    added++;
                 }
-                found.KeepAlive = _settings.DefaultKeepAliveForNew;
-                found.SortOrder = _settings.DefaultSortOrderForNew;
-                _db.AddOrUpdateAccount(found);
-                // The stored row has the Id; the running bot's PID and status go onto it.
-                var stored = _db.GetAccount(found.Server, found.Email) ?? found;
-                stored.ProcessId = found.ProcessId;
-                stored.Status = "Running";
-                _db.UpdateAccount(stored);
-                _entries.Add(stored);
-                added++;
+                account.ProcessId = found.ProcessId;
+                account.Status = "Running";
+                _db.UpdateAccount(account);
             }
             return added;
         }

@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -21,7 +20,7 @@ namespace MibeFen.Tests
             using (var client = new HttpClient { BaseAddress = new Uri("http://localhost:8025/") })
             {
                 db.AddOrUpdateAccount(new ProcessEntry { Server = "us5", Email = "web@example.com", KeepAlive = true });
-                var settings = new AppSettings { DefaultExecutablePath = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/fake-bot.sh")), ProcessCooldownSeconds = 0 };
+                var settings = new AppSettings { DefaultExecutablePath = TestEnvironment.StandIn, ProcessCooldownSeconds = 0 };
                 var entries = new BindingList<ProcessEntry>();
                 var monitor = new ProcessMonitorService(db, entries, settings, (l, m, s, e) => { });
                 AutomationManager.Register(monitor, entries);

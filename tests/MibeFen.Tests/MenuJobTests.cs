@@ -23,7 +23,7 @@ namespace MibeFen.Tests
         {
             using (var db = new DatabaseManager())
             {
-                var settings = new AppSettings { DefaultExecutablePath = Path.Combine(Repo, "stubs/fake-bot.sh"), ProcessCooldownSeconds = 0 };
+                var settings = new AppSettings { DefaultExecutablePath = TestEnvironment.StandIn, ProcessCooldownSeconds = 0 };
                 var entries = new BindingList<ProcessEntry>();
                 var monitor = new ProcessMonitorService(db, entries, settings, (l, m, s, e) => { });
                 AutomationManager.Register(monitor, entries);

@@ -13,7 +13,7 @@ namespace MibeFen.Tests
     {
         static ProcessMonitorTests() => TestEnvironment.Init();
 
-        private static string StandIn => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/fake-bot.sh"));
+        private static string StandIn => TestEnvironment.StandIn;
 
         [Fact]
         public void AnAccountStartedRunsTheBotAndStoppingItEndsTheProcess()

@@ -7,6 +7,9 @@ namespace MibeFen.Tests
     {
         private static bool _done;
 
+        // The stand-in bot executable under stubs/, seen from the test build's output folder.
+        public static string StandIn => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/fake-bot.sh"));
+
         // AppPaths lives under the user's application data: point that at a fresh folder once.
         public static void Init()
         {
