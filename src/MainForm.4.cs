@@ -527,14 +527,14 @@ namespace MibeFen
             dgvProcesses.Columns.Add(avatarCol);
 
             // DataPropertyName values must match property names on the bound items, or the cells
-            // stay empty.
-            dgvProcesses.Columns.Add(new DataGridViewCheckBoxColumn { Name = "colKeepAlive", HeaderText = "Keep Alive", DataPropertyName = "KeepAlive", Width = 40, ReadOnly = false, Resizable = DataGridViewTriState.False });
+            // stay empty. The check boxes do not enter edit mode: DgvProcesses_CellClick applies a click.
+            dgvProcesses.Columns.Add(new DataGridViewCheckBoxColumn { Name = "colKeepAlive", HeaderText = "Keep Alive", DataPropertyName = "KeepAlive", Width = 40, ReadOnly = true, Resizable = DataGridViewTriState.False });
             dgvProcesses.Columns["colKeepAlive"].DefaultCellStyle.BackColor = ColorTranslator.FromHtml("#242424");
 
-            dgvProcesses.Columns.Add(new DataGridViewCheckBoxColumn { Name = "colProxy", HeaderText = "Proxy", DataPropertyName = "Proxy", Width = 40, ReadOnly = false, Resizable = DataGridViewTriState.False });
+            dgvProcesses.Columns.Add(new DataGridViewCheckBoxColumn { Name = "colProxy", HeaderText = "Proxy", DataPropertyName = "Proxy", Width = 40, ReadOnly = true, Resizable = DataGridViewTriState.False });
             dgvProcesses.Columns["colProxy"].DefaultCellStyle.BackColor = ColorTranslator.FromHtml("#242424");
 
-            dgvProcesses.Columns.Add(new DataGridViewCheckBoxColumn { Name = "colAutopilot", HeaderText = "Autopilot", DataPropertyName = "Autopilot", Width = 60, ReadOnly = false, Resizable = DataGridViewTriState.False });
+            dgvProcesses.Columns.Add(new DataGridViewCheckBoxColumn { Name = "colAutopilot", HeaderText = "Autopilot", DataPropertyName = "Autopilot", Width = 60, ReadOnly = true, Resizable = DataGridViewTriState.False });
             dgvProcesses.Columns["colAutopilot"].DefaultCellStyle.BackColor = ColorTranslator.FromHtml("#242424");
 
             dgvProcesses.Columns.Add(new DataGridViewTextBoxColumn

@@ -502,6 +502,19 @@ namespace MibeFen
             }
         }
 
+        /// <summary>
+        /// A click on a Keep Alive, Proxy or Autopilot cell flips that account's value once through
+        /// CellValuePushed. These cells are read-only, since Mono's grid pushes an edited check box
+        /// again, with its old value, when the current cell moves.
+        /// </summary>
+        private void DgvProcesses_CellClick(object? sender, DataGridViewCellEventArgs e)
+        {
+            if (e.RowIndex < 0 || e.ColumnIndex < 0 || e.RowIndex >= _filteredEntries.Count || !(dgvProcesses.Columns[e.ColumnIndex] is DataGridViewCheckBoxColumn)) return;
+            bool current = Convert.ToBoolean(dgvProcesses.Rows[e.RowIndex].Cells[e.ColumnIndex].Value);
+            DgvProcesses_CellValuePushed(dgvProcesses, new DataGridViewCellValueEventArgs(e.ColumnIndex, e.RowIndex) { Value = !current });
+            dgvProcesses.InvalidateCell(e.ColumnIndex, e.RowIndex);
+        }
+
         private void DgvProcesses_CellValuePushed(object? sender, DataGridViewCellValueEventArgs e)
         {
             if (e.RowIndex < 0 || e.ColumnIndex < 0 || e.RowIndex >= _filteredEntries.Count) return;

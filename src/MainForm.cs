@@ -249,6 +249,7 @@ namespace MibeFen
             dgvProcesses.KeyPress += DgvProcesses_KeyPress;
             dgvProcesses.CurrentCellDirtyStateChanged += DgvProcesses_CurrentCellDirtyStateChanged;
             dgvProcesses.CellValuePushed += DgvProcesses_CellValuePushed;
+            dgvProcesses.CellClick += DgvProcesses_CellClick;
             // Both fonts are derived from the grid's font, so they can only be made once the grid
             // exists.
             _regularFont = new Font(dgvProcesses.Font, FontStyle.Regular);
@@ -336,7 +337,8 @@ namespace MibeFen
                         if (target != null && _monitorService != null) {
                             this.Invoke(new MethodInvoker(() => {
                                 Log(LogLevel.Info, $"Remote Start triggered for {email} on {server} via Dashboard.", "API");
-                                _monitorService.LaunchProcess(target, null, requestFocus: true);
+                                // The list's own entry, so the monitor sees its launch and proxy use; the stored row when the list lacks it.
+                                _monitorService.LaunchProcess(_processEntriesBindingList.FirstOrDefault(x => x.Id == target.Id) ?? target, null, requestFocus: true);
                             }));
                         }
                     });

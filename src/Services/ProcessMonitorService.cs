@@ -43,16 +43,16 @@ namespace MibeFen.Services
             }
             if (entry.Proxy && string.IsNullOrWhiteSpace(proxyAddress))
             {
-                // A proxy is not reused by any account within ProxyCooldownSeconds of its last launch.
+                // A proxy is not reused on the same server within ProxyCooldownSeconds of its last launch there.
                 var active = _db.GetAllProxies().Where(p => p.IsActive).ToList();
-                var launchers = _entries.ToList().Append(entry).ToList();
+                var launchers = _entries.Where(e => string.Equals(e.Server, entry.Server, StringComparison.OrdinalIgnoreCase)).Append(entry).ToList();
                 proxyAddress = active
                     .Select(p => (Address: p.ProxyAddress, LastUse: launchers.Max(e => e.LastLaunchAttemptTimePerProxy.TryGetValue(p.ProxyAddress, out var t) ? t : DateTime.MinValue)))
                     .Where(p => (DateTime.Now - p.LastUse).TotalSeconds >= _settings.ProxyCooldownSeconds)
                     .OrderBy(p => p.LastUse).FirstOrDefault().Address;
                 if (proxyAddress == null && active.Count > 0)
                 {
-                    _log(LogLevel.Warning, $"Cannot start [{entry.Server}] {entry.Email} yet: every proxy was used within the last {_settings.ProxyCooldownSeconds} s.", nameof(ProcessMonitorService), null);
+                    _log(LogLevel.Warning, $"Cannot start [{entry.Server}] {entry.Email} yet: every proxy was used on {entry.Server} within the last {_settings.ProxyCooldownSeconds} s.", nameof(ProcessMonitorService), null);
                     return false;
                 }
             }
@@ -202,10 +202,10 @@ namespace MibeFen.Services
             {
                 using (process)
                 {
-                    string commandLine = ReadCommandLine(process.Id);
+                    string commandLine = ReadCommandLine(process.Id, out string executable);
                     if (string.IsNullOrWhiteSpace(commandLine) || !commandLine.Contains("-server")) continue;
-                    if (exeName.Length > 0 && commandLine.IndexOf(exeName, StringComparison.OrdinalIgnoreCase) < 0) continue;
-                    var entry = CommandLineParser.Parse(commandLine);
+                    if (exeName.Length > 0 && (executable + " " + commandLine).IndexOf(exeName, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                    var entry = CommandLineParser.Parse(commandLine, Path.IsPathRooted(executable) ? executable : null);
                     entry.ProcessId = process.Id;
                     result.Add(entry);
                 }
@@ -213,13 +213,24 @@ namespace MibeFen.Services
             return result;
         }
 
-        private static string ReadCommandLine(int pid)
+        /// <summary>
+        /// The process's command line. From /proc it is given as WMI gives it on Windows less the executable:
+        /// the bot's arguments, with the bot's path as started (the token before its first flag, after any
+        /// interpreter such as bash or mono) in executable.
+        /// </summary>
+        private static string ReadCommandLine(int pid, out string executable)
         {
+            executable = "";
             try
             {
                 string proc = $"/proc/{pid}/cmdline";
                 if (File.Exists(proc))
-                    return string.Join(" ", File.ReadAllText(proc).Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries).Select(a => a.Contains(' ') ? $"\"{a}\"" : a));
+                {
+                    var argv = File.ReadAllText(proc).Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                    int exe = Math.Max(0, argv.FindIndex(a => a.StartsWith("-")) - 1);
+                    if (argv.Count > 0) executable = argv[exe];
+                    return string.Join(" ", argv.Skip(exe + 1).Select(a => a.Contains(' ') ? $"\"{a}\"" : a));
+                }
                 using (var searcher = new ManagementObjectSearcher($"SELECT CommandLine FROM Win32_Process WHERE ProcessId = {pid}"))
                     foreach (var o in searcher.Get()) return o["CommandLine"]?.ToString() ?? "";
             }

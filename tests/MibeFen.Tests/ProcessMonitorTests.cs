@@ -103,6 +103,31 @@ namespace MibeFen.Tests
         }
 
         [Fact]
+        public void AProxyIsNotReusedOnTheSameServerWithinItsCooldown()
+        {
+            using (var db = new DatabaseManager())
+            {
+                var settings = new AppSettings { DefaultExecutablePath = StandIn, ProxyCooldownSeconds = 30 };
+                var entries = new BindingList<ProcessEntry>();
+                var monitor = new ProcessMonitorService(db, entries, settings, (l, m, s, e) => { });
+                db.AddProxy(new ProxyEntry { ProxyAddress = "127.0.0.1:3128" });
+                foreach (var (server, email) in new[] { ("us8", "first@example.com"), ("us8", "second@example.com"), ("us9", "other@example.com") })
+                {
+                    db.AddOrUpdateAccount(new ProcessEntry { Server = server, Email = email, Proxy = true });
+                    entries.Add(db.GetAccount(server, email));
+                }
+
+                Assert.True(monitor.LaunchProcess(entries[0]));
+                Assert.False(monitor.LaunchProcess(entries[1]));
+                Assert.Null(entries[1].ProcessId);
+                Assert.True(monitor.LaunchProcess(entries[2]));
+                Assert.Contains("-proxy \"127.0.0.1:3128\"", entries[2].FullCommandLine);
+                monitor.KillProcessById(entries[0].ProcessId!.Value);
+                monitor.KillProcessById(entries[2].ProcessId!.Value);
+            }
+        }
+
+        [Fact]
         public void AutoDetectShowsAHandStartedBotAsRunningAndStopEndsIt()
         {
             using (var db = new DatabaseManager())
@@ -118,6 +143,8 @@ namespace MibeFen.Tests
                 Assert.Equal(bot.Id, found.ProcessId);
                 Assert.Equal("Running", db.GetAccount(found.Id).Status);
                 Assert.Equal(bot.Id, db.GetAccount(found.Id).ProcessId);
+                Assert.Null(found.AdditionalArguments); // neither bash nor the script's path
+                Assert.Equal(StandIn, found.ExecutablePath);
 
                 monitor.KillProcessById(bot.Id);
                 Assert.True(bot.WaitForExit(5000));
