@@ -493,9 +493,15 @@ namespace MibeFen
             // GetAvatar returns an image now and runs the callback later; the callback fetches the
             // image again with no callback and assigns it.
             _pbFaceIcon.Image = ImageCache.GetAvatar(_accountBeingEdited.Server, _accountBeingEdited.FaceUrl, () => {
-                // Invoke runs the assignment on the thread that owns the form's handle, and it
-                // throws if there is no handle or the form is disposed, so both are checked first.
-                if (IsHandleCreated && !IsDisposed) Invoke((Action)(() => _pbFaceIcon.Image = ImageCache.GetAvatar(_accountBeingEdited.Server, _accountBeingEdited.FaceUrl, null)));
+                // Before the handle exists the assignment waits for HandleCreated; otherwise
+                // BeginInvoke posts it to the thread that owns the form's handle, and a handle
+                // destroyed meanwhile makes it throw, which is caught.
+                if (!IsHandleCreated) HandleCreated += (s, e) => _pbFaceIcon.Image = ImageCache.GetAvatar(_accountBeingEdited.Server, _accountBeingEdited.FaceUrl, null);
+                try
+                {
+                    if (IsHandleCreated && !IsDisposed) BeginInvoke((Action)(() => _pbFaceIcon.Image = ImageCache.GetAvatar(_accountBeingEdited.Server, _accountBeingEdited.FaceUrl, null)));
+                }
+                catch (InvalidOperationException) { }
             });
         }
 
