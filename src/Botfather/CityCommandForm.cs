@@ -261,6 +261,8 @@ namespace Botfather
             mainSplit.Panel1.Controls.Add(leftPanel);
             mainSplit.Panel2.Controls.Add(rightPanel);
             this.Controls.Add(mainSplit);
+
+            SwitchTab("GOALS");
         }
 
         // --- STYLE HELPER METHODS ---
