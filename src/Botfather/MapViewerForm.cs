@@ -93,6 +93,7 @@ namespace Botfather
         /// update. (-1, -1) means no cell, which forces the next in-bounds move to refresh.
         /// </summary>
         private Point _lastHoveredGrid = new Point(-1, -1);
+        private int _loadVersion;
 // --- NEW SEARCH CONTROLS ---
         private TextBox _txtLordSearch = new TextBox();
         private TextBox _txtAllianceSearch = new TextBox();
@@ -716,6 +717,7 @@ private void SetupNavButton(Button btn, DockStyle dock)
             var currentState = realStateIdx >= 0 ? _evonyStates[realStateIdx] : _evonyStates[0];
             string queryStateName = realStateIdx >= 0 ? currentState.Name : "Any State";
 
+            int loadVersion = ++_loadVersion;
             DataTable mapTable = new DataTable();
             
             // --- THE FIX: Run the massive database query on a background thread ---
@@ -729,6 +731,7 @@ private void SetupNavButton(Button btn, DockStyle dock)
             });
             // -------------------------------------------------------------------
             
+            if (loadVersion != _loadVersion) return;
             _tileLookup.Clear();
             foreach (DataRow row in mapTable.Rows)
             {
@@ -839,7 +842,10 @@ private void SetupNavButton(Button btn, DockStyle dock)
         private void ApplyAllFilters() 
         { 
             if (_isInitializing) return; 
-            LoadMapDataAsync(); // <-- UPDATED TO WORK WITH ASYNC
+            LoadMapDataAsync().ContinueWith(t => { // <-- UPDATED TO WORK WITH ASYNC
+                this.Text = "Tactical Map Viewer - " + _serverName.ToUpper();
+                MessageBox.Show(t.Exception.GetBaseException().Message, "Map Load Failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }, System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         // --- THE FIX: SPENDING ALL VISUAL ASSETS ON THE DISPLAYED RECORDS ---
@@ -1133,9 +1139,9 @@ private void SetupNavButton(Button btn, DockStyle dock)
                     // Only the four player-city types show name, lord, alliance and prestige;
                     // other types show their type name and level. Prestige goes through
                     // FormatLargeNumber, so 1234567 displays as 1.23m.
-                    string cityName = row["City Name"]?.ToString() ?? "Unknown";
-                    string lord = row["Lord Name"]?.ToString() ?? "Unknown";
-                    string alliance = row["Alliance"]?.ToString() ?? "--";
+                    string cityName = row["City Name"] != DBNull.Value ? row["City Name"].ToString() : "Unknown";
+                    string lord = row["Lord Name"] != DBNull.Value ? row["Lord Name"].ToString() : "Unknown";
+                    string alliance = row["Alliance"] != DBNull.Value ? row["Alliance"].ToString() : "--";
                     long prestige = row["Prestige"] != DBNull.Value ? Convert.ToInt64(row["Prestige"]) : 0;
                     string formattedPrestige = FormatLargeNumber(prestige);
                     infoString = $"{cityName}  ({gridX},{gridY})\n{lord} [{alliance}]\nPrestige: {formattedPrestige}";
@@ -1353,9 +1359,9 @@ if (settings.FormLayouts != null && settings.FormLayouts.TryGetValue(layoutKey, 
             _isInitializing = false;
             
             CenterMasterConsole(this, EventArgs.Empty);
-            // Called directly rather than through ApplyAllFilters, but _isInitializing is already
-            // false, so later input changes reload normally.
-            LoadMapDataAsync();
+            // _isInitializing is already false, so ApplyAllFilters loads now and later input
+            // changes reload normally.
+            ApplyAllFilters();
         }
 
         /// <summary>
@@ -1430,6 +1436,7 @@ if (settings.FormLayouts != null && settings.FormLayouts.TryGetValue(layoutKey, 
                 }
                 
                 g.FillRectangle(bg, e.Bounds); 
+                bg.Dispose();
                 TextRenderer.DrawText(g, cmb.Items[e.Index].ToString(), cmb.Font, e.Bounds, text, TextFormatFlags.Left | TextFormatFlags.VerticalCenter); 
             };
         }
