@@ -95,8 +95,8 @@ namespace Botfather
                 Rectangle bounds = e.Bounds;
                 Brush textBrush = (e.State & DrawItemState.Selected) == DrawItemState.Selected ? Brushes.White : Brushes.LightGray;
                 g.FillRectangle(textBrush, bounds);
-                StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-                g.DrawString(tab.Text, e.Font, Brushes.Black, bounds, sf);
+                using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+                    g.DrawString(tab.Text, e.Font, Brushes.Black, bounds, sf);
             };
 
             // Setup DataGridViews
