@@ -49,7 +49,7 @@ namespace MibeFen.Handlers
                                 // GetProcessById throws when no process has that id. The inner
                                 // catch makes that, an exited process, or a process without a main
                                 // window, end in the 404 below.
-                                var proc = Process.GetProcessById(account.ProcessId.Value);
+                                using var proc = Process.GetProcessById(account.ProcessId.Value);
                                 if (proc != null && !proc.HasExited)
                                 {
                                     // MainWindowHandle is zero when the process has no visible
