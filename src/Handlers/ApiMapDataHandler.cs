@@ -67,7 +67,8 @@ namespace MibeFen.Handlers
                             ["activeCities"] = row["activeCities"] == DBNull.Value ? 0 : row["activeCities"],
                             ["alliedCities"] = row["alliedCities"] == DBNull.Value ? 0 : row["alliedCities"],
                             ["neutralCities"] = row["neutralCities"] == DBNull.Value ? 0 : row["neutralCities"],
-                            ["enemyCities"] = row["enemyCities"] == DBNull.Value ? 0 : row["enemyCities"]
+                            ["enemyCities"] = row["enemyCities"] == DBNull.Value ? 0 : row["enemyCities"],
+                            ["noneCities"] = row["noneCities"] == DBNull.Value ? 0 : row["noneCities"]
                         });
                     }
                     
