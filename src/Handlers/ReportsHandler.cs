@@ -44,7 +44,7 @@ namespace MibeFen.Handlers
                 }
                 catch (Exception ex)
                 {
-                    return ($"{{\"success\":false, \"error\":\"{ex.Message}\"}}", 500, "application/json; charset=utf-8");
+                    return ($"{{\"success\":false, \"error\":{JsonSerializer.Serialize(ex.Message)}}}", 500, "application/json; charset=utf-8");
                 }
             }
 
@@ -307,8 +307,8 @@ namespace MibeFen.Handlers
                 sb.Append($"<div class='rpt-header' style='border-bottom: 2px solid {vicColor}; border-radius: 0 0 8px 8px;'><div style='display:flex; justify-content:space-between; align-items:center;'>");
                 sb.Append($"<h2 style='margin:0 auto; color:{vicColor}; text-transform:uppercase;'>{reportCategory} REPORT: {vicText}</h2></div></div>");
 
-                var casualties = JsonDocument.Parse(GetJson("casualtiesJson"));
-                var loot = JsonDocument.Parse(GetJson("lootJson"));
+                using var casualties = JsonDocument.Parse(GetJson("casualtiesJson"));
+                using var loot = JsonDocument.Parse(GetJson("lootJson"));
 
                 sb.Append("<div class='flex-board'>");
 
@@ -522,8 +522,8 @@ namespace MibeFen.Handlers
                     foreach (string unit in units)
                     {
                         bool isFort = unit == "Traps" || unit == "Abatis" || unit == "Archer Towers" || unit == "Rolling Logs" || unit == "Trebuchets";
-                        JsonElement sentSrc = isFort ? parentObj.GetProperty("Forts") : sent;
-                        JsonElement lostSrc = isFort ? parentObj.GetProperty("FortsLost") : lost;
+                        JsonElement sentSrc = isFort ? (parentObj.TryGetProperty("Forts", out var fs) ? fs : default) : sent;
+                        JsonElement lostSrc = isFort ? (parentObj.TryGetProperty("FortsLost", out var fl) ? fl : default) : lost;
 
                         long sentCount = sentSrc.ValueKind == JsonValueKind.Object && sentSrc.TryGetProperty(unit, out var sv) ? sv.GetInt64() : 0L;
                         long lostCount = lostSrc.ValueKind == JsonValueKind.Object && lostSrc.TryGetProperty(unit, out var lv) ? lv.GetInt64() : 0L;
