@@ -28,7 +28,8 @@ namespace MibeFen.Handlers
 
             try
             {
-                JsonElement data = JsonDocument.Parse(requestBody).RootElement;
+                using JsonDocument document = JsonDocument.Parse(requestBody);
+                JsonElement data = document.RootElement;
                 string payload = JsonSerializer.Serialize(new
                 {
                     title = data.GetProperty("title").GetString(),
