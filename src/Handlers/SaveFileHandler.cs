@@ -28,7 +28,8 @@ namespace MibeFen.Handlers
 
             try
             {
-                var json = JsonDocument.Parse(requestBody).RootElement;
+                using var jsonDoc = JsonDocument.Parse(requestBody);
+                var json = jsonDoc.RootElement;
                 string fileName = json.TryGetProperty("filename", out var fnProp) ? fnProp.GetString() ?? "" : "";
                 string content = json.TryGetProperty("content", out var cnProp) ? cnProp.GetString() ?? "" : "";
                 string fileType = json.TryGetProperty("filetype", out var ftProp) ? ftProp.GetString()?.ToLower() ?? "txt" : "txt";
