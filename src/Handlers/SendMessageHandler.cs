@@ -114,7 +114,8 @@ namespace MibeFen.Handlers
             catch (JsonException ex)
             {
                 _logAction(LogLevel.Error, $"Failed to parse /sendmessage payload: {ex.Message}", "SendMessage", ex);
-                return ($"{{\"error\":\"Invalid JSON. {ex.Message}\"}}", 400, "application/json; charset=utf-8");
+                string errorText = JsonSerializer.Serialize("Invalid JSON. " + ex.Message);
+                return ($"{{\"error\":{errorText}}}", 400, "application/json; charset=utf-8");
             }
             catch (Exception ex)
             {
@@ -339,7 +340,7 @@ namespace MibeFen.Handlers
             if (string.IsNullOrWhiteSpace(message)) return message;
 
             // 1. Identify full battle report URLs including subdomain (e.g. http://battle4519.evony.com/logfile/...)
-            string pattern = @"(?:https?://)?(?:www\.)?battle([a-zA-Z0-9]+)\.evony\.com/(?:default\.html\?)?(logfile/(\d{8})/\w+/\w+/([a-fA-F0-9]{32})\.xml)";
+            string pattern = @"(?:https?://)?(?:www\.)?battle([a-zA-Z0-9]+)\.evony\.com/(?:default\.html\?)?(logfile/(\d{8})/\w+/\w+/(?:\w+_)?([a-fA-F0-9]{32})\.xml)";
 
             return Regex.Replace(message, pattern, m =>
             {
@@ -417,6 +418,9 @@ namespace MibeFen.Handlers
 
             // If the string is already clean ASCII, return it immediately
             if (input.All(c => c < 128)) return input;
+
+            // Characters outside Latin-1 mean the text is already properly decoded
+            if (input.Any(c => c > 255)) return input;
 
             try
             {
