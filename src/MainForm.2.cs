@@ -136,15 +136,17 @@ namespace MibeFen
                     string[] parts = _currentAppSettings.RescueResolution.ToLower().Split('x');
                     // Only a value with exactly one 'x' is used, e.g. "1280X720" lowercases to
                     // 1280 by 720. Anything else keeps 1024x768.
-                    if (parts.Length == 2)
+                    if (parts.Length == 2 && int.TryParse(parts[0], out int parsedWidth) && int.TryParse(parts[1], out int parsedHeight))
                     {
-                        int.TryParse(parts[0], out targetWidth);
-                        int.TryParse(parts[1], out targetHeight);
+                        targetWidth = parsedWidth;
+                        targetHeight = parsedHeight;
                     }
                 }
 
+                bool found = false;
                 foreach (ProcessThread thread in p.Threads)
                 {
+                    if (found) break;
                     NativeMethods.EnumThreadWindows((uint)thread.Id, (hWnd, lParam) =>
                     {
                         // Owned windows (dialogs, tool windows) are skipped so only unowned
@@ -192,8 +194,9 @@ namespace MibeFen
                             Log(LogLevel.Info, $"[FOCUS] Rescued collapsed window ({currentWidth}x{currentHeight}) to Left Monitor Center.");
                         }
 
-                        // Returning false ends enumeration for this thread only. The outer loop
-                        // still visits the process's remaining threads.
+                        // Returning false ends enumeration for this thread, and found stops the
+                        // outer loop from visiting the process's remaining threads.
+                        found = true;
                         return false; // Stop looking once found
                     }, IntPtr.Zero);
                 }
