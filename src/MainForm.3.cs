@@ -454,7 +454,10 @@ namespace MibeFen
                 {
                     using (var fs = new FileStream(donatePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
-                        picDonate.Image = Image.FromStream(fs);
+                        var ms = new MemoryStream();
+                        fs.CopyTo(ms);
+                        ms.Position = 0;
+                        picDonate.Image = Image.FromStream(ms);
                     }
                 }
                 else
