@@ -235,10 +235,11 @@ namespace MibeFen
                     }
                     _dbManager.DeleteAccount(account.Id);
                     _processEntriesBindingList.Remove(account);
+                    _filteredEntries.Remove(account);
                 }
-                // The grid's row count is set from the binding list, so these rows are redrawn
+                // The grid's row count is set from the filtered list, so these rows are redrawn
                 // from whatever _filteredEntries holds.
-                dgvProcesses.RowCount = _processEntriesBindingList.Count;
+                dgvProcesses.RowCount = _filteredEntries.Count;
                 dgvProcesses.Invalidate(); // Ensures full grid redraw after deletion
                 UpdateSummaryPanel(); // Refresh counters
             }
@@ -321,6 +322,7 @@ namespace MibeFen
             // Prevent launching when double-clicking checkboxes or read-only columns that aren't the login name
             if (e.ColumnIndex == dgvProcesses.Columns["colKeepAlive"].Index ||
                 e.ColumnIndex == dgvProcesses.Columns["colProxy"].Index ||
+                e.ColumnIndex == dgvProcesses.Columns["colAutopilot"].Index ||
                 e.ColumnIndex == dgvProcesses.Columns["colSortOrder"].Index ||
                 e.ColumnIndex == dgvProcesses.Columns["colNotes"].Index)
             {
@@ -816,6 +818,7 @@ namespace MibeFen
                 if (selectedAccountsFromFiltered.Any())
                 {
                     ConfirmAndDeleteAccounts(selectedAccountsFromFiltered);
+                    ApplyGridFilter(_txtNewAccountName.Text);
                     e.Handled = true;
                 }
             }
