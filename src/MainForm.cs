@@ -568,7 +568,7 @@ namespace MibeFen
                     this.Size = new Size(_currentAppSettings.WindowWidth, _currentAppSettings.WindowHeight);
                     // The size is applied before maximizing, so restoring down returns to the
                     // saved size.
-                    if (_currentAppSettings.IsMaximized) this.WindowState = FormWindowState.Maximized;
+                    if (_currentAppSettings.IsMaximized && this.WindowState != FormWindowState.Minimized) this.WindowState = FormWindowState.Maximized;
                     Log(LogLevel.Info, $"[WindowLogic] Window geometry restored successfully.", "MainForm");
                 }
                 else
