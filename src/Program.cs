@@ -19,7 +19,17 @@ namespace MibeFen
             // release it first.
             using (Mutex mutex = new Mutex(false, "MibeFen_SingleInstance_Mutex"))
             {
-                if (!mutex.WaitOne(TimeSpan.FromSeconds(2), false))
+                bool owned;
+                try
+                {
+                    owned = mutex.WaitOne(TimeSpan.FromSeconds(2), false);
+                }
+                catch (AbandonedMutexException)
+                {
+                    // A copy that ended without releasing the mutex still hands ownership to this wait.
+                    owned = true;
+                }
+                if (!owned)
                 {
                     // A "--silent" launch exits quietly instead of showing the warning.
                     if (System.Linq.Enumerable.Contains(Environment.GetCommandLineArgs(), "--silent")) return;
