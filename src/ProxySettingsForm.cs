@@ -300,7 +300,7 @@ namespace MibeFen
 							// becomes "alpha one". A process with no -server argument is grouped
 							// under "unknown".
 							string serverName = match.Success ? match.Groups[1].Value.Trim('"').ToLower() : "unknown";
-							// The command line is lowercased so the Contains checks below match
+							// The command line is lowercased so the matches below find
 							// the lowercased proxy IP and port regardless of case.
 							liveBots.Add((serverName, cmd?.ToLower() ?? ""));
 						}
@@ -313,7 +313,7 @@ namespace MibeFen
 			}
 			
 			// 2. Read proxies and find actual bot processes using each proxy!
-			foreach (var proxy in _proxyBindingList)
+			foreach (var proxy in _proxyBindingList.ToList())
 			{
 				proxy.TestStatus = "Testing...";
 				// This forces a repaint before the await, so "Testing..." appears before the
@@ -336,8 +336,8 @@ namespace MibeFen
 					{
 						if (string.IsNullOrWhiteSpace(proxyIp)) return false;
 						
-						bool hasIp = bot.CmdLine.Contains(proxyIp);
-						bool hasPort = !string.IsNullOrWhiteSpace(proxyPort) ? bot.CmdLine.Contains(proxyPort) : true;
+						bool hasIp = Regex.IsMatch(bot.CmdLine, $@"(?<![\w.-]){Regex.Escape(proxyIp)}(?![\w-]|\.\w)");
+						bool hasPort = !string.IsNullOrWhiteSpace(proxyPort) ? Regex.IsMatch(bot.CmdLine, $@"(?<!\d){Regex.Escape(proxyPort)}(?!\d)") : true;
 						return hasIp && hasPort;
 					})
 					.GroupBy(bot => bot.Name)
@@ -360,7 +360,8 @@ namespace MibeFen
 	
 				// ResetItem raises a ListChanged event for this row so the grid redraws the
 				// updated status.
-				_proxyBindingList.ResetItem(_proxyBindingList.IndexOf(proxy));
+				int proxyIndex = _proxyBindingList.IndexOf(proxy);
+				if (proxyIndex >= 0) _proxyBindingList.ResetItem(proxyIndex);
 			}
 
 			bool hasBadProxies = _proxyBindingList.Any(p => !string.IsNullOrEmpty(p.TestStatus) && p.TestStatus.IndexOf("Failed", StringComparison.OrdinalIgnoreCase) >= 0);
