@@ -172,18 +172,18 @@ namespace MibeFen.Services
                 {
                     var fullBackupPath = Path.Combine(AppPaths.Backups, "BotfatherBackup_Full_Latest.zip");
                     
+                    if (!string.IsNullOrWhiteSpace(settings.FlashDataPath) && Directory.Exists(settings.FlashDataPath))
+                    {
+                        string internalFlashDir = Path.Combine(AppPaths.Data, "#YAEB");
+                        CopyDirectory(settings.FlashDataPath, internalFlashDir);
+                    }
+
                     // If full backup exists, delete it so we overwrite
                     if (System.IO.File.Exists(fullBackupPath))
                     {
                         // After this delete, a failure further on leaves no full backup at this
                         // path.
                         System.IO.File.Delete(fullBackupPath);
-                    }
-
-                    if (!string.IsNullOrWhiteSpace(settings.FlashDataPath) && Directory.Exists(settings.FlashDataPath))
-                    {
-                        string internalFlashDir = Path.Combine(AppPaths.Data, "#YAEB");
-                        CopyDirectory(settings.FlashDataPath, internalFlashDir);
                     }
 
                     CreateZipSafe(AppPaths.Data, fullBackupPath);
@@ -217,23 +217,27 @@ namespace MibeFen.Services
                     // Ticks give each restore a fresh folder, because ExtractToDirectory throws if
                     // a file already exists there.
                     string tempExtractDir = Path.Combine(Path.GetTempPath(), $"nr_{DateTime.Now.Ticks}");
-                    ZipFile.ExtractToDirectory(backupFilePath, tempExtractDir);
-
-                    // 1. Restore everything into the Data folder directly
-                    CopyDirectory(tempExtractDir, AppPaths.Data);
-
-                    // 2. Special Sync: Check if #YAEB was restored in Data, push to AppSettings.FlashDataPath
-                    string tempFlashDir = Path.Combine(tempExtractDir, "#YAEB");
-                    if (Directory.Exists(tempFlashDir) && !string.IsNullOrWhiteSpace(settings.FlashDataPath))
+                    try
                     {
-                        progressForm.UpdateStatus("Syncing restored Flash data to system...");
-                        // CopyDirectory creates the Flash path if it does not exist yet.
-                        CopyDirectory(tempFlashDir, settings.FlashDataPath);
-                    }
+                        ZipFile.ExtractToDirectory(backupFilePath, tempExtractDir);
 
-                    // Reached only on success; an exception earlier leaves the temp folder in
-                    // place.
-                    Directory.Delete(tempExtractDir, true);
+                        // 1. Restore everything into the Data folder directly
+                        CopyDirectory(tempExtractDir, AppPaths.Data);
+
+                        // 2. Special Sync: Check if #YAEB was restored in Data, push to AppSettings.FlashDataPath
+                        string tempFlashDir = Path.Combine(tempExtractDir, "#YAEB");
+                        if (Directory.Exists(tempFlashDir) && !string.IsNullOrWhiteSpace(settings.FlashDataPath))
+                        {
+                            progressForm.UpdateStatus("Syncing restored Flash data to system...");
+                            // CopyDirectory creates the Flash path if it does not exist yet.
+                            CopyDirectory(tempFlashDir, settings.FlashDataPath);
+                        }
+                    }
+                    finally
+                    {
+                        // Runs on success and failure alike, so the temp folder is removed either way.
+                        if (Directory.Exists(tempExtractDir)) Directory.Delete(tempExtractDir, true);
+                    }
                 });
 
                 progressForm.Close();
