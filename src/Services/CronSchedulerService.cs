@@ -30,7 +30,7 @@ namespace MibeFen.Services
         private async Task RunLoop(CancellationToken token)
         {
             await Task.Delay(10000, token);
-            SeedDefaultJobsIfEmpty();
+            try { SeedDefaultJobsIfEmpty(); } catch (Exception ex) { _logger(LogLevel.Error, "[Cron] Failed to seed default jobs.", "Cron", ex); }
 
             while (!token.IsCancellationRequested)
             {
@@ -108,7 +108,7 @@ namespace MibeFen.Services
                     
                     for (int st = 1; st <= 16; st++)
                     {
-                        int offset = 0;
+                        int offset = (st - 1) * 360 / 16;
                         _db.AddScheduledTask(s, "SCAN_STATE", st.ToString(), 360, now.AddMinutes(offset), "ANY");
                     }
                     _logger(LogLevel.Info, $"[Cron] Injected default schedule for {s}.", "Cron", null);
