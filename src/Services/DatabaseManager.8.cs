@@ -12,6 +12,8 @@ namespace MibeFen.Services
 {
     public partial class DatabaseManager : IDisposable
     {
+        // Buffer keys whose current scan has already received its chunk 1.
+        private static readonly ConcurrentDictionary<string, byte> _stateScanStarted = new ConcurrentDictionary<string, byte>(StringComparer.OrdinalIgnoreCase);
         public List<DiplomacyRecord> GetDiplomacy(string serverName)
         {
             var records = new List<DiplomacyRecord>();
@@ -436,11 +438,15 @@ namespace MibeFen.Services
             // interleave.
             string bufferKey = $"{server}_{state}";
 
-            // Chunk 1 always starts a new list, which drops any partial chunks left from an
-            // earlier scan of the same state.
+            // Chunk 1 starts a new list when an earlier scan's chunk 1 was already buffered, which
+            // drops partial chunks left from that scan. Chunks that arrived before it are kept.
             if (chunkIndex == 1)
             {
-                _stateBuffer[bufferKey] = new List<string>();
+                if (_stateScanStarted.ContainsKey(bufferKey) || !_stateBuffer.ContainsKey(bufferKey))
+                {
+                    _stateBuffer[bufferKey] = new List<string>();
+                }
+                _stateScanStarted[bufferKey] = 0;
             }
 
             // A chunk that arrives before chunk 1 starts its own buffer rather than being dropped.
@@ -458,6 +464,7 @@ namespace MibeFen.Services
             {
                 ProcessFullStateScan(server, state, buffer);
                 _stateBuffer.TryRemove(bufferKey, out _);
+                _stateScanStarted.TryRemove(bufferKey, out _);
             }
         }
     }
