@@ -28,18 +28,7 @@ public partial class DatabaseManager : IDisposable
 
                 using (var trans = conn.BeginTransaction())
                 {
-                    using (var clearJoins = conn.CreateCommand())
-                    {
-                        clearJoins.Transaction = trans;
-                        // Player-city rows of this state are wiped before the rescan, so cities
-                        // missing from the new scan disappear. This shares the transaction with
-                        // the inserts, so a parse or SQL failure before Commit leaves the old rows
-                        // in place.
-                        clearJoins.CommandText = "DELETE FROM MapData WHERE state = @state AND fieldType IN (7, 8, 9, 11);";
-                        clearJoins.Parameters.AddWithValue("@state", state);
-                        int cleared = clearJoins.ExecuteNonQuery();
-                        OnLog?.Invoke(LogLevel.Info, $"[Map Engine] Deleted {cleared} old player cities in State {state}.", "Database", null);
-                    }
+                    HashSet<int> seenIds = new HashSet<int>();
 
                     // Built once per scan inside the transaction, so every tile in this batch is
                     // typed against the same diplomacy snapshot.
@@ -175,9 +164,36 @@ public partial class DatabaseManager : IDisposable
                                     cmd.Parameters["@playerLogoUrl"].Value = !string.IsNullOrWhiteSpace(logoUrlVal) ? (object)logoUrlVal : DBNull.Value;
                                     cmd.ExecuteNonQuery();
                                     updated++;
+                                    seenIds.Add(fId);
                                 }
                             }
                         }
+                    }
+
+                    using (var clearJoins = conn.CreateCommand())
+                    {
+                        clearJoins.Transaction = trans;
+                        // Player-city rows of this state that the rescan did not return are removed
+                        // after the upserts, so cities missing from the new scan disappear. This
+                        // shares the transaction with the inserts, so a parse or SQL failure before
+                        // Commit leaves the old rows in place.
+                        List<int> staleIds = new List<int>();
+                        clearJoins.CommandText = "SELECT fieldId FROM MapData WHERE state = @state AND fieldType IN (7, 8, 9, 11);";
+                        clearJoins.Parameters.AddWithValue("@state", state);
+                        using (var idReader = clearJoins.ExecuteReader())
+                        {
+                            while (idReader.Read())
+                                if (!idReader.IsDBNull(0) && !seenIds.Contains(idReader.GetInt32(0))) staleIds.Add(idReader.GetInt32(0));
+                        }
+                        clearJoins.CommandText = "DELETE FROM MapData WHERE fieldId = @staleId;";
+                        var staleParam = clearJoins.Parameters.Add("@staleId", SqliteType.Integer);
+                        int cleared = 0;
+                        foreach (int staleId in staleIds)
+                        {
+                            staleParam.Value = staleId;
+                            cleared += clearJoins.ExecuteNonQuery();
+                        }
+                        OnLog?.Invoke(LogLevel.Info, $"[Map Engine] Deleted {cleared} old player cities in State {state}.", "Database", null);
                     }
 
                     trans.Commit();
