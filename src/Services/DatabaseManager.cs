@@ -69,6 +69,7 @@ namespace MibeFen.Services
             catch (Exception ex)
             {
                 FileLogger.Log($"CRITICAL DB ERROR: {ex.Message}");
+                _connection.Dispose();
                 // The failure is rethrown, so a DatabaseManager is never returned half-built.
                 throw;
             }
