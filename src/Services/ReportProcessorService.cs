@@ -5,6 +5,7 @@ using System.Data;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -584,10 +585,10 @@ namespace MibeFen.Services
                 // Removing "default.html?" turns the replay link into the direct XML path.
                 string fullUrl = eventUrl.Replace("default.html?", "");
                 var idMatch = Regex.Match(fullUrl, @"([a-fA-F0-9]{32})\.xml");
-                // The 32 hex id from the XML file name is the dedupe key. Without one, a fresh
-                // random GUID stands in, so such reports never match a stored row. The stored id
-                // is "s" or "b" followed by the 32 hex characters.
-                string extractedHex = idMatch.Success ? idMatch.Groups[1].Value : Guid.NewGuid().ToString("N");
+                // The 32 hex id from the XML file name is the dedupe key. Without one, a GUID
+                // derived from the link stands in, so the same link always gives the same id. The
+                // stored id is "s" or "b" followed by the 32 hex characters.
+                string extractedHex = idMatch.Success ? idMatch.Groups[1].Value : new Guid(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(fullUrl))).ToString("N");
 
                 string prefix = (type == "Scout") ? "s" : "b";
                 reportId = $"{prefix}{extractedHex}";
