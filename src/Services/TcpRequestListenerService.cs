@@ -410,7 +410,7 @@ namespace MibeFen.Services
                         // 1. Clean the requested filename (e.g., /images/assault.png -> \assault.png)
                         string relativePath = absolutePath.Substring("/images/".Length).Replace("/", "\\");
 
-                        if (relativePath.Contains("..")) { statusCode = 403; responseString = "403 Forbidden"; }
+                        if (relativePath.Contains("..") || Path.IsPathRooted(relativePath)) { statusCode = 403; responseString = "403 Forbidden"; }
                         else
                         {
                             // 2. Check Local Disk First
@@ -619,7 +619,7 @@ namespace MibeFen.Services
             Stop();
             _cancellationTokenSource?.Dispose();
             ((IDisposable)_listener)?.Dispose();
-            _listenerTask?.Dispose();
+            if (_listenerTask != null && _listenerTask.IsCompleted) _listenerTask.Dispose();
             GC.SuppressFinalize(this);
         }
         // --- THE CENTRAL SECURITY BOUNCER ---
