@@ -112,6 +112,7 @@ namespace MibeFen.UI
             // the box stays empty and the dark form color shows.
             if (File.Exists(imgGif)) pbTvBg.Image = Image.FromFile(imgGif);
             else if (File.Exists(rootGif)) pbTvBg.Image = Image.FromFile(rootGif);
+            this.Disposed += (s, e) => pbTvBg.Image?.Dispose();
 
             this.Controls.Add(pbTvBg);
             
