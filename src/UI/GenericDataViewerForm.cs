@@ -420,6 +420,7 @@ namespace MibeFen.UI
                 else
                 {
                     _cmbDropdownFilter.Visible = false;
+                    ApplyFilter();
                 }
 
                 // --- INJECT DATA INTO UI ---
@@ -428,10 +429,13 @@ namespace MibeFen.UI
                 // Layout is suspended while the checkboxes are rebuilt so the panel reflows once
                 // at the end.
                 _flpFields.SuspendLayout();
+                var currentChoices = _flpFields.Controls.OfType<CheckBox>().ToDictionary(c => c.Text, c => c.Checked);
+                foreach (Control c in _flpFields.Controls.Cast<Control>().ToList()) { Font f = c.Font; c.Dispose(); f.Dispose(); }
                 _flpFields.Controls.Clear();
 
                 var activeGroupMapping = GetActiveMapping();
                 ViewerSettings savedSettings = LoadSavedLayout();
+                if (currentChoices.Count > 0) savedSettings.ColumnVisibility = currentChoices;
 
                 if (activeGroupMapping != null)
                 {
@@ -709,7 +713,7 @@ namespace MibeFen.UI
                 bool isWindowVisible = Screen.AllScreens.Any(s => s.WorkingArea.IntersectsWith(this.Bounds));
                 if (!isWindowVisible)
                 {
-                    this.StartPosition = FormStartPosition.CenterParent;
+                    this.CenterToParent();
                 }
             }
 
