@@ -218,12 +218,12 @@ namespace MibeFen.UI
 
                 // Text
                 using (SolidBrush textBrush = new SolidBrush(Color.LimeGreen))
-                {
-                    StringFormat sf = new StringFormat
+                using (StringFormat sf = new StringFormat
                     {
                         LineAlignment = StringAlignment.Center,
                         Alignment = StringAlignment.Center
-                    };
+                    })
+                {
                     e.Graphics.DrawString(cb.Items[e.Index].ToString(), e.Font, textBrush, e.Bounds, sf);
                 }
             };
@@ -293,12 +293,12 @@ namespace MibeFen.UI
                     }
                 }
                 using (SolidBrush textBrush = new SolidBrush(Color.White))
-                {
-                    StringFormat sf = new StringFormat
+                using (StringFormat sf = new StringFormat
                     {
                         LineAlignment = StringAlignment.Center,
                         FormatFlags = StringFormatFlags.NoWrap
-                    };
+                    })
+                {
                     // The text starts 6 pixels past the ring, at x = 20, and NoWrap keeps it on
                     // one line inside the 24-pixel height.
                     RectangleF textRect = new RectangleF(circleSize + 6, 0, rb.Width - circleSize - 6, rb.Height);
@@ -982,9 +982,9 @@ namespace MibeFen.UI
             bool is7d = hoursBack == 168;
             _lblStatsHeader.Text = is7d ? "7 DAY STATS" : "24HR STATS";
 
-            // The 24-hour high decides this branch for both timeframes; a zero there shows N/A
+            // The high of the chosen timeframe decides this branch; a zero there shows N/A
             // everywhere and leaves the earlier colors on the high, low, median and spread labels.
-            if (stats == null || stats.High24h == 0)
+            if (stats == null || (is7d ? stats.High7d : stats.High24h) == 0)
             {
                 _lblSpread.Text = "Spread: N/A";
                 _lblHighPrice.Text = "High: N/A";
