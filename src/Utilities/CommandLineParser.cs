@@ -127,7 +127,7 @@ namespace MibeFen.Utilities
                 }
             }
             // An empty result becomes null, so "no extra arguments" has a single representation.
-            entry.AdditionalArguments = string.Join(" ", remainingAdditionalArguments.Where(s => !string.IsNullOrWhiteSpace(s)));
+            entry.AdditionalArguments = string.Join(" ", remainingAdditionalArguments.Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s.Any(char.IsWhiteSpace) ? "\"" + s + "\"" : s));
             if (string.IsNullOrWhiteSpace(entry.AdditionalArguments))
             {
                 entry.AdditionalArguments = null;

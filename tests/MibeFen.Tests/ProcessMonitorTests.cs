@@ -131,7 +131,7 @@ namespace MibeFen.Tests
         public void AutoDetectShowsAHandStartedBotAsRunningAndStopEndsIt()
         {
             using (var db = new DatabaseManager())
-            using (var bot = Process.Start(new ProcessStartInfo(StandIn, "-server us31 -username gamma@example.com -password pw3 -title Gamma") { UseShellExecute = false, RedirectStandardOutput = true }))
+            using (var bot = Process.Start(new ProcessStartInfo(StandIn, "-server us31 -username gamma@example.com -password pw3 -title Gamma -note \"two words\"") { UseShellExecute = false, RedirectStandardOutput = true }))
             {
                 var settings = new AppSettings { DefaultExecutablePath = StandIn, EnableAutoStart = false };
                 var entries = new BindingList<ProcessEntry>();
@@ -143,7 +143,8 @@ namespace MibeFen.Tests
                 Assert.Equal(bot.Id, found.ProcessId);
                 Assert.Equal("Running", db.GetAccount(found.Id).Status);
                 Assert.Equal(bot.Id, db.GetAccount(found.Id).ProcessId);
-                Assert.Null(found.AdditionalArguments); // neither bash nor the script's path
+                // Neither bash nor the script's path, and a value with a space stays one argument.
+                Assert.Equal("-note \"two words\"", found.AdditionalArguments);
                 Assert.Equal(StandIn, found.ExecutablePath);
 
                 monitor.KillProcessById(bot.Id);
