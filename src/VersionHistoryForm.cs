@@ -78,9 +78,9 @@ namespace MibeFen
             
             Version currentAppVer = new Version(System.Windows.Forms.Application.ProductVersion);
             bool hasStableUpdate = UpdateService.LatestStableVersion > currentAppVer;
-            // A beta counts only when it is ahead of the latest stable release and not behind the
+            // A beta counts only when it is ahead of the latest stable release and ahead of the
             // running version.
-            bool hasBetaUpdate = UpdateService.LatestBetaVersion >= currentAppVer && UpdateService.LatestBetaVersion > UpdateService.LatestStableVersion;
+            bool hasBetaUpdate = UpdateService.LatestBetaVersion > currentAppVer && UpdateService.LatestBetaVersion > UpdateService.LatestStableVersion;
             bool allowBetas = SettingsManager.Load().EnableBetaUpdates;
 
             // The check button is restored only when nothing can be installed: there is no newer
