@@ -28,7 +28,7 @@ namespace MibeFen.Handlers
             }
             catch (Exception ex)
             {
-                return Task.FromResult(("{\"error\":\"" + ex.Message + "\"}", 500, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = ex.Message }), 500, "application/json"));
             }
         }
     }
@@ -62,7 +62,7 @@ namespace MibeFen.Handlers
             }
             catch (Exception ex)
             {
-                return Task.FromResult(("{\"error\":\"" + ex.Message + "\"}", 500, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = ex.Message }), 500, "application/json"));
             }
         }
     }
@@ -87,7 +87,7 @@ namespace MibeFen.Handlers
             }
             catch (Exception ex)
             {
-                return Task.FromResult(("{\"error\":\"" + ex.Message + "\"}", 500, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = ex.Message }), 500, "application/json"));
             }
         }
     }
@@ -116,7 +116,7 @@ namespace MibeFen.Handlers
             }
             catch (Exception ex)
             {
-                return Task.FromResult(("{\"error\":\"" + ex.Message + "\"}", 500, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = ex.Message }), 500, "application/json"));
             }
         }
     }
@@ -144,7 +144,7 @@ namespace MibeFen.Handlers
             }
             catch (Exception ex)
             {
-                return Task.FromResult(("{\"error\":\"" + ex.Message + "\"}", 500, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = ex.Message }), 500, "application/json"));
             }
         }
     }

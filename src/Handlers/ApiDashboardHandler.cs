@@ -82,7 +82,7 @@ namespace MibeFen.Handlers
             }
             catch (Exception ex)
             {
-                return Task.FromResult(("{\"error\":\"" + ex.Message + "\"}", 500, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = ex.Message }), 500, "application/json"));
             }
         }
 

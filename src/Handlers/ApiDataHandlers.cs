@@ -68,7 +68,7 @@ namespace MibeFen.Handlers
             }
             catch (Exception ex)
             {
-                return Task.FromResult(("{\"error\":\"" + ex.Message + "\"}", 500, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = ex.Message }), 500, "application/json"));
             }
         }
     }
@@ -99,7 +99,7 @@ namespace MibeFen.Handlers
             }
             catch (Exception ex)
             {
-                return Task.FromResult(("{\"error\":\"" + ex.Message + "\"}", 500, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = ex.Message }), 500, "application/json"));
             }
         }
     }
@@ -123,7 +123,7 @@ namespace MibeFen.Handlers
             }
             catch (Exception ex)
             {
-                return Task.FromResult(("{\"error\":\"" + ex.Message + "\"}", 500, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = ex.Message }), 500, "application/json"));
             }
         }
     }
@@ -155,7 +155,7 @@ namespace MibeFen.Handlers
             }
             catch (Exception ex)
             {
-                return Task.FromResult(("{\"error\":\"" + ex.Message + "\"}", 400, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = ex.Message }), 400, "application/json"));
             }
         }
     }
@@ -187,7 +187,7 @@ namespace MibeFen.Handlers
             }
             catch (Exception ex)
             {
-                return Task.FromResult(("{\"error\":\"" + ex.Message + "\"}", 500, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = ex.Message }), 500, "application/json"));
             }
         }
     }

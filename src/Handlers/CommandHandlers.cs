@@ -35,7 +35,7 @@ namespace MibeFen.Handlers
             }
             catch (Exception ex)
             {
-                return Task.FromResult(("{\"error\":\"" + ex.Message + "\"}", 500, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = ex.Message }), 500, "application/json"));
             }
         }
     }
@@ -71,7 +71,7 @@ namespace MibeFen.Handlers
             }
             catch (Exception ex)
             {
-                return Task.FromResult(("{\"error\":\"" + ex.Message + "\"}", 500, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = ex.Message }), 500, "application/json"));
             }
         }
     }
@@ -111,7 +111,7 @@ namespace MibeFen.Handlers
             }
             catch (Exception ex)
             {
-                return Task.FromResult(("{\"error\":\"" + ex.Message + "\"}", 500, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = ex.Message }), 500, "application/json"));
             }
         }
     }
@@ -134,7 +134,7 @@ namespace MibeFen.Handlers
             }
             catch (Exception ex)
             {
-                return Task.FromResult(("{\"error\":\"" + ex.Message + "\"}", 500, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = ex.Message }), 500, "application/json"));
             }
         }
     }
@@ -163,7 +163,7 @@ namespace MibeFen.Handlers
             }
             catch (Exception ex)
             {
-                return Task.FromResult(("{\"error\":\"" + ex.Message + "\"}", 500, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = ex.Message }), 500, "application/json"));
             }
         }
     }
@@ -202,7 +202,7 @@ namespace MibeFen.Handlers
             }
             catch (Exception ex)
             {
-                return Task.FromResult(("{\"error\":\"" + ex.Message + "\"}", 500, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = ex.Message }), 500, "application/json"));
             }
         }
     }

@@ -148,7 +148,7 @@ namespace MibeFen.Handlers
             catch (JsonException ex)
             {
                 _logAction(LogLevel.Error, $"Failed to parse diplomacy payload: {ex.Message}", "TcpListener", ex);
-                return ($"{{\"error\":\"Invalid JSON. {ex.Message}\"}}", 400, "application/json; charset=utf-8");
+                return (JsonSerializer.Serialize(new { error = "Invalid JSON. " + ex.Message }), 400, "application/json; charset=utf-8");
             }
         }
     }

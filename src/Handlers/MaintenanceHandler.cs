@@ -65,7 +65,7 @@ namespace MibeFen.Handlers
             catch (Exception ex)
             {
                 _logAction(LogLevel.Error, $"Failed to parse maintenance payload: {ex.Message}", "TcpListener", ex);
-                return Task.FromResult(($"{{\"error\":\"Invalid JSON: {ex.Message}\"}}", 400, "application/json; charset=utf-8"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = "Invalid JSON: " + ex.Message }), 400, "application/json; charset=utf-8"));
             }
         }
     }

@@ -130,7 +130,7 @@ namespace MibeFen.Handlers
             catch (Exception ex)
             {
                 _logAction(LogLevel.Error, $"Failed to process market stats request: {ex.Message}", "TcpListener", ex);
-                return Task.FromResult(($"{{\"error\":\"Error: {ex.Message}\"}}", 400, "application/json; charset=utf-8"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = "Error: " + ex.Message }), 400, "application/json; charset=utf-8"));
             }
         }
     }

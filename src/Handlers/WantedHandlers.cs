@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using MibeFen.Models;
@@ -140,7 +141,7 @@ namespace MibeFen.Handlers
                 }
                 return Task.FromResult((System.Text.Json.JsonSerializer.Serialize(list), 200, "application/json"));
             } catch(Exception ex) {
-                return Task.FromResult(("{\"error\":\"" + ex.Message + "\"}", 500, "application/json"));
+                return Task.FromResult((JsonSerializer.Serialize(new { error = ex.Message }), 500, "application/json"));
             }
         }
     }
