@@ -541,7 +541,8 @@ namespace MibeFen
                 using (var brush = new SolidBrush((e.State & DrawItemState.Selected) == DrawItemState.Selected ? Color.Black : Color.FromArgb(40, 40, 40)))
                 { e.Graphics.FillRectangle(brush, e.Bounds); }
                 using (var textBrush = new SolidBrush(Color.LimeGreen))
-                { var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center }; e.Graphics.DrawString(cmb.Items[e.Index].ToString(), cmb.Font, textBrush, e.Bounds, sf); }
+                using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+                { e.Graphics.DrawString(cmb.Items[e.Index].ToString(), cmb.Font, textBrush, e.Bounds, sf); }
             };
         }
         private void StyleInput(Control ctrl)

@@ -25,7 +25,7 @@ namespace MibeFen.Handlers
             {
                 try
                 {
-                    var doc = JsonDocument.Parse(requestBody);
+                    using var doc = JsonDocument.Parse(requestBody);
                     if (doc.RootElement.TryGetProperty("level", out var lvl))
                     {
                         // The new level goes to the in-memory settings and the live logger first.

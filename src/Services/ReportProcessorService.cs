@@ -277,7 +277,8 @@ namespace MibeFen.Services
                     _dbManager.UpdatePokeRequestStatus(alert.Id, "Processing");
 
                     // A missing payload property throws and marks the request Failed.
-                    var payload = JsonDocument.Parse(alert.RequestPayload).RootElement;
+                    using var payloadDocument = JsonDocument.Parse(alert.RequestPayload);
+                    var payload = payloadDocument.RootElement;
                     string server = payload.GetProperty("Server").GetString() ?? "";
                     string reportId = payload.GetProperty("ReportId").GetString() ?? "";
                     string lord = payload.GetProperty("Lord").GetString() ?? "Unknown";
