@@ -203,6 +203,7 @@ namespace Botfather
             // The logo is optional: a missing file or an image load failure leaves the picture box
             // empty.
             try { string logoPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images", "MibeFen-logo.png"); if (File.Exists(logoPath)) picLogo.Image = Image.FromFile(logoPath); } catch { }
+            this.Disposed += (s, e) => picLogo.Image?.Dispose();
             
             // --- STATE BOX ---
             Label lblState = new Label { Text = "State:", Dock = DockStyle.Top, ForeColor = Color.Gold, Padding = new Padding(0, 10, 0, 5), AutoSize = true };
@@ -259,6 +260,7 @@ namespace Botfather
             // Donate Button
             PictureBox picDonate = new PictureBox { Dock = DockStyle.Bottom, Height = 45, SizeMode = PictureBoxSizeMode.CenterImage, Cursor = Cursors.Hand, Padding = new Padding(0, 0, 10, 5) };
             try { string donatePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images", "btn_donate_LG.gif"); if (File.Exists(donatePath)) picDonate.Image = Image.FromFile(donatePath); } catch { }
+            this.Disposed += (s, e) => picDonate.Image?.Dispose();
             picDonate.Click += (s, e) => { try { Process.Start(new ProcessStartInfo { FileName = "https://donate.example/donate", UseShellExecute = true }); } catch { } };
             _lblLastUpdated = new Label {
                 Text = "Last Updated:\n--:--:--",

@@ -141,6 +141,7 @@ namespace MibeFen.UI
                 if (System.IO.File.Exists(logoPath))
                 {
                     picLogo.Image = Image.FromFile(logoPath);
+                    this.Disposed += (s, e) => picLogo.Image?.Dispose();
                 }
             }
             catch { }
@@ -199,6 +200,7 @@ namespace MibeFen.UI
 
             // Donate Button (Anchored to Bottom)
             PictureBox btnDonate = new PictureBox { Dock = DockStyle.Bottom, Height = 45, SizeMode = PictureBoxSizeMode.CenterImage, Cursor = Cursors.Hand, Padding = new Padding(0, 0, 10, 5) };
+            this.Disposed += (s, e) => btnDonate.Image?.Dispose();
             try
             {
                 string donatePath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "images", "btn_donate_LG.gif");

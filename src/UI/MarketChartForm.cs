@@ -400,6 +400,7 @@ namespace MibeFen.UI
                 {
                     // Image.FromFile keeps the file locked for as long as the image lives.
                     picSideLogo.Image = Image.FromFile(logoPath);
+                    this.Disposed += (s, e) => picSideLogo.Image?.Dispose();
                 }
             }
             catch { /* Fail silently if image is missing */ }
@@ -528,6 +529,7 @@ namespace MibeFen.UI
                 if (File.Exists(donatePath))
                 {
                     picDonateSide.Image = Image.FromFile(donatePath);
+                    this.Disposed += (s, e) => picDonateSide.Image?.Dispose();
                 }
                 else
                 {
