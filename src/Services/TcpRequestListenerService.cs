@@ -101,7 +101,7 @@ namespace MibeFen.Services
                         if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                         {
                             string ipStr = ip.ToString();
-                            if (ipStr.StartsWith("192.168.") || ipStr.StartsWith("10.") || ipStr.StartsWith("172."))
+                            if (ipStr.StartsWith("192.168.") || ipStr.StartsWith("10.") || (ip.GetAddressBytes()[0] == 172 && ip.GetAddressBytes()[1] >= 16 && ip.GetAddressBytes()[1] <= 31))
                                 return ipStr;
                         }
                     }
