@@ -246,6 +246,7 @@ namespace MibeFen
             dgvProcesses.CellDoubleClick += DgvProcesses_CellDoubleClick;
             dgvProcesses.MouseDown += DgvProcesses_MouseDown;
             dgvProcesses.ColumnHeaderMouseClick += DgvProcesses_ColumnHeaderMouseClick;
+            dgvProcesses.KeyDown += DgvProcesses_KeyDown;
             dgvProcesses.KeyPress += DgvProcesses_KeyPress;
             dgvProcesses.CurrentCellDirtyStateChanged += DgvProcesses_CurrentCellDirtyStateChanged;
             dgvProcesses.CellValuePushed += DgvProcesses_CellValuePushed;
