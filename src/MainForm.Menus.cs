@@ -76,7 +76,7 @@ namespace MibeFen
             this.tsmiLoginBrowser = CreateMenuItem("tsmiLoginBrowser", "🌍 Login via Web Browser", TsmiLoginBrowser_Click);
             cmsAccountActions.Items.Add(tsmiLoginBrowser);
 
-            // V1.3.1: Added Refresh List option
+            // Refresh List option
             cmsAccountActions.Items.Add(new ToolStripSeparator { Name = "sepRefresh" });
 
             this.tsmiRefreshListContextMenu = CreateMenuItem("tsmiRefreshListContextMenu", "Refresh List", TsmiRefreshListContextMenu_Click);
@@ -128,7 +128,7 @@ namespace MibeFen
                 // depends on.
                 NativeMethods.AllowSetForegroundWindow(pid);
 
-                // --- V1.9.2: RESCUE LOGIC FOR COLLAPSED WINDOWS ---
+                // --- RESCUE LOGIC FOR COLLAPSED WINDOWS ---
                 int targetWidth = 1024;
                 int targetHeight = 768;
                 if (_currentAppSettings != null && !string.IsNullOrWhiteSpace(_currentAppSettings.RescueResolution))
@@ -262,7 +262,7 @@ namespace MibeFen
             _tsmiPauseAutoStart.Click += (s, e) => TogglePauseAutoStart();
             mnuTools.DropDownItems.Add(_tsmiPauseAutoStart);
 
-            // --- NEW: Start with Windows ---
+            // --- Start with Windows ---
             var tsmiStartWithWindows = new ToolStripMenuItem("Start with Windows")
             {
                 Name = "tsmiStartWithWindows",
@@ -279,7 +279,7 @@ namespace MibeFen
             };
             mnuTools.DropDownItems.Add(tsmiStartWithWindows);
 
-            // --- V1.9.2.1: NEW Global Taskbar Flash Toggle ---
+            // --- Global Taskbar Flash Toggle ---
             var tsmiDisableFlashing = new ToolStripMenuItem("Disable Taskbar Flashing (Global)")
             {
                 Name = "tsmiDisableFlashing",
@@ -308,7 +308,7 @@ namespace MibeFen
             }));
             mnuTools.DropDownItems.Add(new ToolStripSeparator());
 
-            // --- V1.2.0: MANUAL WIN7 COMPATIBILITY SCANNER ---
+            // --- MANUAL WIN7 COMPATIBILITY SCANNER ---
             mnuTools.DropDownItems.Add(new ToolStripMenuItem("Set Windows 7 Compatibility on all bots", null, (s, e) =>
             {
                 ApplyCompatibilityToAllBots(showMessage: true);
@@ -336,7 +336,7 @@ namespace MibeFen
             }
             tsmiLockFlashSettings.Click += TsmiLockFlashSettings_Click;
             mnuTools.DropDownItems.Add(tsmiLockFlashSettings);
-            // --- V1.3.0: Always Use Latest Autopilot ---
+            // --- Always Use Latest Autopilot ---
             var tsmiAlwaysUseLatestAutopilot = new ToolStripMenuItem("Always use latest Autopilot")
             {
                 Name = "tsmiAlwaysUseLatestAutopilot",
@@ -356,7 +356,7 @@ namespace MibeFen
 
             mnuTools.DropDownItems.Add(tsmiAlwaysUseLatestAutopilot);
 
-            // --- V1.9.4.7: AUTO-ADD ACCOUNTS OVERRIDE ---
+            // --- AUTO-ADD ACCOUNTS OVERRIDE ---
             var tsmiAutoAdd = new ToolStripMenuItem("🤖 Auto-Add Discovered Accounts")
             {
                 Name = "tsmiAutoAdd",
@@ -377,7 +377,7 @@ namespace MibeFen
             mnuTools.DropDownItems.Add(new ToolStripMenuItem("Reset Prepends", null, (s, e) => ResetPrepends()));
             mnuTools.DropDownItems.Add(new ToolStripSeparator());
 
-            // --- V1.5.0: HOSTS ROUTER BUTTON ---
+            // --- HOSTS ROUTER BUTTON ---
             mnuTools.DropDownItems.Add(new ToolStripMenuItem("🛠️ Route botfather.local (Requires Admin)", null, btnAddHostsEntry_Click));
             mnuTools.DropDownItems.Add(new ToolStripMenuItem("🌍 Open LAN Access (Requires Admin)", null, btnOpenLanAccess_Click));
 
@@ -392,7 +392,7 @@ namespace MibeFen
             tsmiKeepAlive.Click += (s, e) => UpdateKeepAliveTask(tsmiKeepAlive.Checked);
             mnuTools.DropDownItems.Add(tsmiKeepAlive);
 
-            // --- V1.7.4: SEPARATE DAILY REBOOT ITEM ---
+            // --- SEPARATE DAILY REBOOT ITEM ---
             var tsmiDailyReboot = new ToolStripMenuItem($"🔄 Enable Daily PC Reboot ({_currentAppSettings.DailyRebootTime})")
             {
                 Name = "tsmiDailyReboot",
@@ -420,7 +420,7 @@ namespace MibeFen
             var mnuHelp = new ToolStripMenuItem("Help");
             mnuHelp.DropDownItems.Add(new ToolStripMenuItem("Check for Updates", null, async (s, e) => await CheckForUpdatesAsync(silentIfUpToDate: false)));
 
-            // V1.9.0: Add Beta Updates Toggle
+            // Beta Updates Toggle
             var tsmiBetaUpdates = new ToolStripMenuItem("Download Beta Updates")
             {
                 Name = "tsmiBetaUpdates",
@@ -490,7 +490,7 @@ namespace MibeFen
             dgvProcesses.AlternatingRowsDefaultCellStyle.ForeColor = Color.White;
             dgvProcesses.AlternatingRowsDefaultCellStyle.SelectionBackColor = ColorTranslator.FromHtml("#050505");
 
-            dgvProcesses.VirtualMode = true; // V1.9.4.6: Turbo-Boost Grid Performance
+            dgvProcesses.VirtualMode = true; // Turbo-Boost Grid Performance
             dgvProcesses.DataSource = null; // Let the existing grid logic handle the settings
 
             SetupDataGridViewColumns();
@@ -637,7 +637,7 @@ namespace MibeFen
             bool anyAutopilotOn = _filteredEntries.Any(a => a.Autopilot);
 
             if (dgvProcesses.Columns.Contains("colAlliance")) dgvProcesses.Columns["colAlliance"].Visible = anyAutopilotOn;
-            if (dgvProcesses.Columns.Contains("colNeatoNote")) dgvProcesses.Columns["colNeatoNote"].Visible = anyAutopilotOn; // V1.9.5.4: Hide in normal mode
+            if (dgvProcesses.Columns.Contains("colNeatoNote")) dgvProcesses.Columns["colNeatoNote"].Visible = anyAutopilotOn; // Hide in normal mode
 
             if (dgvProcesses.Columns.Contains("colNotes"))
             {
@@ -646,7 +646,7 @@ namespace MibeFen
                 if (anyAutopilotOn) dgvProcesses.Columns["colNotes"].Width = 200;
             }
 
-            // V1.3.1 UI REFLOW: Calculate required width to fit all columns perfectly
+            // UI REFLOW: Calculate required width to fit all columns perfectly
             if (WindowState == FormWindowState.Normal)
             {
                 int requiredWidth = 0;

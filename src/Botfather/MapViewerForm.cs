@@ -80,7 +80,7 @@ namespace Botfather
         /// </summary>
         private MapViewerSettings _mapSettings = new MapViewerSettings();
         
-        // NEW: For Cross-Referencing Cities with MyCities DB
+        // For Cross-Referencing Cities with MyCities DB
         private HashSet<int> _myCityFieldIds = new HashSet<int>();
         /// <summary>
         /// Maps a packed (X, Y) key to its row from the full, unfiltered query result. Hover and
@@ -94,14 +94,14 @@ namespace Botfather
         /// </summary>
         private Point _lastHoveredGrid = new Point(-1, -1);
         private int _loadVersion;
-// --- NEW SEARCH CONTROLS ---
+// --- SEARCH CONTROLS ---
         private TextBox _txtLordSearch = new TextBox();
         private TextBox _txtAllianceSearch = new TextBox();
         private Label _lblLastUpdated = new Label();
         private Label _lblLord = new Label(); 
         private Label _lblAlliance = new Label(); 
 
-        // UPDATED ORDER: State -> Type -> Level
+        // ORDER: State -> Type -> Level
         private Label _lblLevel = new Label();        
         private Label _lblFilter = new Label();       
         private ComboBox _cmbLevel = new ComboBox();  
@@ -112,7 +112,7 @@ namespace Botfather
         private Panel _pnlSpacer = new Panel();
         private Button _btnSearch = new Button();
         
-// --- NEW STATE & NAV VARIABLES ---
+// --- STATE & NAV VARIABLES ---
         private static int _lastSelectedStateIndex = 1; // Default to Friesland
         private ComboBox _cmbState = new ComboBox();
         private Button btnNorth = new Button();
@@ -141,7 +141,7 @@ namespace Botfather
         {
             public DarkMenuRenderer() : base(new DarkMenuColors()) { }
             
-            // --- THE FIX: Force LimeGreen text so Windows Aero can't override it ---
+            // --- Force LimeGreen text so Windows Aero can't override it ---
             protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs e)
             {
                 e.Item.ForeColor = Color.LimeGreen; 
@@ -241,7 +241,7 @@ namespace Botfather
             _cmbLevel.SelectedIndex = 0; 
             StyleDarkComboBox(_cmbLevel);
 
-            // --- NEW TRASH LEVELS CHECKBOX ---
+            // --- TRASH LEVELS CHECKBOX ---
             _chkCrappy = new CheckBox { Text = "Trash Levels (1-4, 6-9)", Dock = DockStyle.Top, ForeColor = Color.DarkOrange, Padding = new Padding(2, 10, 0, 0), AutoSize = true, Visible = false, Cursor = Cursors.Hand };
             // When checked, this replaces the single level choice with the set 1 to 4 and 6 to 9,
             // leaving out levels 5 and 10. Invalidate forces the owner-drawn combo to repaint in
@@ -304,7 +304,7 @@ namespace Botfather
             // --- CENTER WORKSPACE ---
             Panel pnlCenter = new Panel { Dock = DockStyle.Fill, BackColor = Color.Black };
             
-            // NEW: SUPER STATUS BAR
+            // SUPER STATUS BAR
             _panelStatus = new Panel { Dock = DockStyle.Bottom, Height = 35, BackColor = Color.Black, Padding = new Padding(10, 0, 10, 0) };
             _lblRowCount = new Label { 
                 Text = "Displaying: 0 Records", 
@@ -367,7 +367,7 @@ namespace Botfather
             // Swallows formatting and conversion errors for individual cells, so the grid shows
             // what it can instead of raising an exception dialog.
             dgvMapData.DataError += (s, e) => { e.ThrowException = false; e.Cancel = false; };
-            // --- NEW: RIGHT-CLICK ARRAY COPIER ---
+            // --- RIGHT-CLICK ARRAY COPIER ---
             ContextMenuStrip gridMenu = new ContextMenuStrip { Renderer = new DarkMenuRenderer(), BackColor = Color.FromArgb(40, 40, 40) };
             ToolStripMenuItem copyArrayItem = new ToolStripMenuItem("📋 Copy [Array] of FieldIds to Clipboard") { ForeColor = Color.LimeGreen, BackColor = Color.FromArgb(40, 40, 40) };
             // Walks the table's DefaultView, so only rows passing the current filter are copied,
@@ -427,7 +427,7 @@ namespace Botfather
             _mapMenu = new ContextMenuStrip { Renderer = new DarkMenuRenderer(), BackColor = Color.FromArgb(40, 40, 40) };
             mapPlot.MouseMove += OnMapMouseMove;
             mapPlot.MouseDown += OnMapMouseDown;
-            // --- THE FIX: Update visibility dynamically as you scroll/zoom ---
+            // --- Update visibility dynamically as you scroll/zoom ---
             mapPlot.MouseWheel += (s, e) => UpdateMapVisibility();
             // Panning ends on mouse up and zooming on the wheel, and both can change the visible
             // span that UpdateMapVisibility reads.
@@ -695,7 +695,7 @@ private void SetupNavButton(Button btn, DockStyle dock)
             }
         }
 // --- THE INSTANT FILTER (SQLite + In-Memory DataView) ---
-        // --- UPDATED ASYNC LOAD METHOD ---
+        // --- ASYNC LOAD METHOD ---
         private async Task LoadMapDataAsync()
         {
             // Each call re-queries the database and rebuilds everything from scratch: grid
@@ -722,7 +722,7 @@ private void SetupNavButton(Button btn, DockStyle dock)
             int loadVersion = ++_loadVersion;
             DataTable mapTable = new DataTable();
             
-            // --- THE FIX: Run the massive database query on a background thread ---
+            // --- Run the massive database query on a background thread ---
             await Task.Run(() => 
             {
                 // Both queries run on a worker thread so the UI stays responsive. The await
@@ -784,7 +784,7 @@ private void SetupNavButton(Button btn, DockStyle dock)
             
             if (dgvMapData.Columns.Contains("Level")) dgvMapData.Columns["Level"].Visible = !isCitySearch;
 
-            // *** THE FIX ***: This only math the remaining visible columns, not the hidden ones!
+            // This only math the remaining visible columns, not the hidden ones!
             dgvMapData.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.DisplayedCells);
             
             dgvMapData.ResumeLayout();
@@ -844,13 +844,13 @@ private void SetupNavButton(Button btn, DockStyle dock)
         private void ApplyAllFilters() 
         { 
             if (_isInitializing) return; 
-            LoadMapDataAsync().ContinueWith(t => { // <-- UPDATED TO WORK WITH ASYNC
+            LoadMapDataAsync().ContinueWith(t => {
                 this.Text = "Tactical Map Viewer - " + _serverName.ToUpper();
                 MessageBox.Show(t.Exception.GetBaseException().Message, "Map Load Failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }, System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
-        // --- THE FIX: SPENDING ALL VISUAL ASSETS ON THE DISPLAYED RECORDS ---
+        // --- SPENDING ALL VISUAL ASSETS ON THE DISPLAYED RECORDS ---
         private void RedrawMapFromFilteredData(DataView view, (string Name, int MinX, int MaxX, int MinY, int MaxY) state, bool isGlobal)
         {
             // Clears all plottables and both visibility lists, so rectangles from the previous
@@ -989,7 +989,7 @@ private void SetupNavButton(Button btn, DockStyle dock)
         { 
             bool show = Math.Abs(mapPlot.Plot.Axes.Top.Max - mapPlot.Plot.Axes.Top.Min) <= 250; 
             
-            // --- THE FIX: O(1) Check ---
+            // --- O(1) Check ---
             // If the first NPC rect's visibility already equals what we want, 
             // ScottPlot changed the View, but our map is already in the correct visual state! Abort instantly.
             if (_npcRects.Count > 0 && _npcRects[0].IsVisible != show)
@@ -1097,7 +1097,7 @@ private void SetupNavButton(Button btn, DockStyle dock)
                 return;
             }
 
-            // --- THE FIX: STOP SPAMMING THE UI ---
+            // --- STOP SPAMMING THE UI ---
             // If your mouse is still hovering over the exact same 1x1 grid square, abort instantly!
             if (_lastHoveredGrid.X == gridX && _lastHoveredGrid.Y == gridY) return;
             _lastHoveredGrid = new Point(gridX, gridY);

@@ -558,7 +558,7 @@ namespace MibeFen.Services {
             }
         }
 
-        // --- NEW DYNAMIC SERVER DB STRING ---
+        // --- DYNAMIC SERVER DB STRING ---
 
         /// <summary>
         /// Generates a context-specific connection string.

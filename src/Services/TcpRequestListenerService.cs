@@ -24,7 +24,7 @@ namespace MibeFen.Services
         private readonly Action<string, string> _onLaunchRequested;
         private CancellationTokenSource _cancellationTokenSource;
         private Task _listenerTask;
-        public Action OnMessageReceived { get; set; } // NEW Event!
+        public Action OnMessageReceived { get; set; }
 
         private readonly Dictionary<string, IRouteHandler> _handlers = new Dictionary<string, IRouteHandler>(StringComparer.OrdinalIgnoreCase);
 
@@ -208,7 +208,7 @@ namespace MibeFen.Services
             var response = context.Response;
             string responseString = "";
             int statusCode = 200;
-            byte[] rawResponseBytes = null; // NEW: Holds binary data if we send an image
+            byte[] rawResponseBytes = null; // Holds binary data if we send an image
             string requestContent = string.Empty;
 
             // Clean the URL path so "/api/dashboard/" and "/api/dashboard" both match perfectly
@@ -256,7 +256,7 @@ namespace MibeFen.Services
                 statusCode = result.Item2;
                 response.ContentType = result.Item3;
 
-                // --- NEW: BROADCAST UPDATE TO AUTOPILOT UI ---
+                // --- BROADCAST UPDATE TO AUTOPILOT UI ---
                 if (request.HttpMethod == "POST" && statusCode == 200 && !absolutePath.StartsWith("/api/"))
                 {
                     OnMessageReceived?.Invoke();
@@ -565,7 +565,7 @@ namespace MibeFen.Services
 
                 response.StatusCode = statusCode;
 
-                // ---> NEW: Gracefully handle empty response types
+                // Gracefully handle empty response types
                 if (rawResponseBytes == null)
                 {
                     response.AddHeader("Cache-Control", "no-cache, no-store, must-revalidate");
