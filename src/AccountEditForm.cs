@@ -492,14 +492,15 @@ namespace MibeFen
             _txtRunScriptPath.Text = _accountBeingEdited.RunScriptPath;
             // GetAvatar returns an image now and runs the callback later; the callback fetches the
             // image again with no callback and assigns it.
+            Action showAvatar = () => _pbFaceIcon.Image = ImageCache.GetAvatar(_accountBeingEdited.Server, _accountBeingEdited.FaceUrl, null);
             _pbFaceIcon.Image = ImageCache.GetAvatar(_accountBeingEdited.Server, _accountBeingEdited.FaceUrl, () => {
                 // Before the handle exists the assignment waits for HandleCreated; otherwise
                 // BeginInvoke posts it to the thread that owns the form's handle, and a handle
                 // destroyed meanwhile makes it throw, which is caught.
-                if (!IsHandleCreated) HandleCreated += (s, e) => _pbFaceIcon.Image = ImageCache.GetAvatar(_accountBeingEdited.Server, _accountBeingEdited.FaceUrl, null);
+                if (!IsHandleCreated) HandleCreated += (s, e) => showAvatar();
                 try
                 {
-                    if (IsHandleCreated && !IsDisposed) BeginInvoke((Action)(() => _pbFaceIcon.Image = ImageCache.GetAvatar(_accountBeingEdited.Server, _accountBeingEdited.FaceUrl, null)));
+                    if (IsHandleCreated && !IsDisposed) BeginInvoke(showAvatar);
                 }
                 catch (InvalidOperationException) { }
             });

@@ -44,7 +44,7 @@ namespace MibeFen.Handlers
                 }
                 catch (Exception ex)
                 {
-                    return ($"{{\"success\":false, \"error\":{JsonSerializer.Serialize(ex.Message)}}}", 500, "application/json; charset=utf-8");
+                    return (JsonSerializer.Serialize(new { success = false, error = ex.Message }), 500, "application/json; charset=utf-8");
                 }
             }
 

@@ -114,8 +114,7 @@ namespace MibeFen.Handlers
             catch (JsonException ex)
             {
                 _logAction(LogLevel.Error, $"Failed to parse /sendmessage payload: {ex.Message}", "SendMessage", ex);
-                string errorText = JsonSerializer.Serialize("Invalid JSON. " + ex.Message);
-                return ($"{{\"error\":{errorText}}}", 400, "application/json; charset=utf-8");
+                return (JsonSerializer.Serialize(new { error = "Invalid JSON. " + ex.Message }), 400, "application/json; charset=utf-8");
             }
             catch (Exception ex)
             {
