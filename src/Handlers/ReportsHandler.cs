@@ -385,7 +385,7 @@ namespace MibeFen.Handlers
             sb.Append("</div>");
 
             sb.Append("<script>function toggleFav() { ");
-            sb.Append($"let payload = JSON.stringify({{ neatokey: '{_appSettings.NEATOKey}' }}); ");
+            sb.Append("let payload = JSON.stringify({}); ");
             string favUrl = $"/reports/favorite?server={Uri.EscapeDataString(server)}&id={Uri.EscapeDataString(reportId)}&type={Uri.EscapeDataString(type)}";
             sb.Append($"fetch({JsonSerializer.Serialize(favUrl)}, {{ method: 'POST', body: payload }})");
             sb.Append(".then(r => r.json()).then(data => { ");
@@ -404,7 +404,7 @@ namespace MibeFen.Handlers
             sb.Append("let container = document.querySelector('.rpt-container').cloneNode(true); ");
             sb.Append("container.querySelectorAll('button').forEach(b => b.remove()); ");
             sb.Append("let fullHtml = \"<div class='rpt-container'>\" + container.innerHTML + \"</div>\"; ");
-            sb.Append($"let payload = JSON.stringify({{ title: {JsonSerializer.Serialize(sharePageTitle)}, html: fullHtml, server: {JsonSerializer.Serialize(server)}, type: {JsonSerializer.Serialize(type)}, id: {JsonSerializer.Serialize(reportId)}, neatokey: '{_appSettings.NEATOKey}' }}); ");
+            sb.Append($"let payload = JSON.stringify({{ title: {JsonSerializer.Serialize(sharePageTitle)}, html: fullHtml, server: {JsonSerializer.Serialize(server)}, type: {JsonSerializer.Serialize(type)}, id: {JsonSerializer.Serialize(reportId)} }}); ");
             sb.Append($"fetch('/reports/share', {{ method: 'POST', body: payload }}) ");
             sb.Append(".then(r => r.json()).then(data => { ");
             sb.Append("if(data.success) { ");
