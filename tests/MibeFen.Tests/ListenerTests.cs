@@ -38,6 +38,14 @@ namespace MibeFen.Tests
                     string page = await client.GetStringAsync("settings");
                     Assert.Contains("/api/settings", page);
 
+                    // The report viewer page does not write the server's key into its script.
+                    settings.NEATOKey = "secret-key";
+                    db.SaveRawReports("us5", "web@example.com", "raw");
+                    db.SaveParsedScoutReport("us5", "s1234", 0, "1,1", "Lord", "All", 0, 0, 0, 0, 0, "{}", "{}", "Att", "AttCity", "", "City", 0, 0, "{}", "{}", "{}", "{}", "AttAll");
+                    string report = await client.GetStringAsync("reports?link=us5_s1234");
+                    Assert.Contains("toggleFav", report);
+                    Assert.DoesNotContain("secret-key", report);
+
                     var denied = await client.PostAsync("diplomacy", new StringContent("{\"server\":\"us5\"}", Encoding.UTF8, "application/json"));
                     Assert.Equal(403, (int)denied.StatusCode);
 
